@@ -356,7 +356,7 @@ public static class DiagnosticEngine
 
         // Tailscale checks apply only to addresses that point through Tailscale. A LAN or public
         // address with Tailscale not installed produces no Tailscale finding.
-        var isTailscaleLike = address.Kind is Rdp.AddressKind.TailscaleIp or Rdp.AddressKind.TailnetHostname;
+        var isTailscaleLike = address.Kind is Rdp.AddressKind.TailscaleIp or Rdp.AddressKind.TailscaleName;
         var ts = s.Tailscale;
         if (ts is not null)
         {

@@ -64,8 +64,8 @@ public static class LicenseEvaluator
         // Lower-casing before Distinct matches the case-insensitive skip, so "Ann" and "ann" count
         // once.
         var current = sessions.Where(s => s.State == SessionState.Active && s.IsRemote &&
-                                          !s.UserName.Equals(currentUser, StringComparison.OrdinalIgnoreCase))
-            .Select(s => s.UserName.ToLowerInvariant()).Distinct().Count();
+                                          !s.Account.Equals(currentUser, StringComparison.OrdinalIgnoreCase))
+            .Select(s => s.Account.ToLowerInvariant()).Distinct().Count();
         // With maxUsers 0, as in every failure state, the connection is never allowed.
         return (current < maxUsers, current);
     }

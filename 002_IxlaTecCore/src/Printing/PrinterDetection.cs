@@ -147,11 +147,11 @@ public static partial class PrinterClassifier
     /// <summary>
     /// Matches Remote Desktop ports such as "TS001"; "TS01" has too few digits and does not match.
     /// </summary>
-    [GeneratedRegex(@"^TS\d{3,}$", RegexOptions.IgnoreCase)]
-    private static partial Regex TsPortRegex();
+    private static readonly Regex TsPort = new(@"^TS\d{3,}$", RegexOptions.IgnoreCase);
+    private static Regex TsPortRegex() => TsPort;
 
-    [GeneratedRegex(@"^\d{1,3}(\.\d{1,3}){3}(_\d+)?$")]
-    private static partial Regex IpLikeRegex();
+    private static readonly Regex IpLike = new(@"^\d{1,3}(\.\d{1,3}){3}(_\d+)?$");
+    private static Regex IpLikeRegex() => IpLike;
 }
 
 /// <summary>Thrown when the printer list cannot be read from the operating system.</summary>
@@ -195,7 +195,7 @@ public sealed class WindowsPrinterSource : IPrinterSource
         // Probe call with no buffer, only to learn the byte count in needed. Its return value is
         // ignored, and the error is read on the next line before any other P/Invoke can overwrite
         // it.
-        EnumPrinters(PRINTER_ENUM_LOCAL | PRINTER_ENUM_CONNECTIONS, null, 2, nint.Zero, 0, out var needed, out _);
+        EnumPrinters(PRINTER_ENUM_LOCAL | PRINTER_ENUM_CONNECTIONS, null, 2, IntPtr.Zero, 0, out var needed, out _);
         var probeError = Marshal.GetLastWin32Error();
 
         // With a zero-byte buffer Windows either reports no printers at all (meaning success) or asks for more memory.

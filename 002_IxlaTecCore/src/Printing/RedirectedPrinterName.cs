@@ -56,13 +56,13 @@ public static partial class RedirectedPrinterName
         available.FirstOrDefault(n => string.Equals(n, remembered, StringComparison.OrdinalIgnoreCase))
         ?? available.FirstOrDefault(n => SamePrinter(n, remembered));
 
-    [GeneratedRegex(@"\s*\(redirected (?<n>\d+)\)\s*$", RegexOptions.IgnoreCase)]
-    private static partial Regex RedirectedSuffix();
+    private static readonly Regex Redirected = new(@"\s*\(redirected (?<n>\d+)\)\s*$", RegexOptions.IgnoreCase);
+    private static Regex RedirectedSuffix() => Redirected;
 
     /// <summary>
     /// The client part may hold any characters except ")"; whitespace is required between ")" and
     /// "in session".
     /// </summary>
-    [GeneratedRegex(@"\s*\(from [^)]+\)\s+in session (?<n>\d+)\s*$", RegexOptions.IgnoreCase)]
-    private static partial Regex FromClientSuffix();
+    private static readonly Regex FromClient = new(@"\s*\(from [^)]+\)\s+in session (?<n>\d+)\s*$", RegexOptions.IgnoreCase);
+    private static Regex FromClientSuffix() => FromClient;
 }

@@ -102,7 +102,7 @@ public static class PrinterAccess
             // PowerShell literal.
             var set = PowerShell.Run($"Set-Printer -Name {Quote(p.Name)} -PermissionSDDL {Quote(sddl)} -ErrorAction Stop",
                                      TimeSpan.FromSeconds(60));
-            results.Add(set.Code == 0
+            results.Add(set.Exit == 0
                 ? $"{p.Name}: {(blocked ? "blocked for remote users" : "allowed for remote users")}"
                 : $"{p.Name}: FAILED - {set.Stderr.Trim()}");
         }

@@ -98,7 +98,7 @@ public static class RdsAdvisor
         }
         steps.Add(new SetupStep("Activate licence server and install CALs", calState,
             blockedBeyond ? "Install the roles and restart first." : calDetail,
-            blockedBeyond ? StepAction.None : StepAction.ManageCals));
+            blockedBeyond ? StepAction.None : StepAction.OpenLicensingManager));
 
         // 5. The grace period: how long everyone can keep logging in while CALs are missing.
         // 14 days left is the warning line.

@@ -180,6 +180,6 @@ public sealed partial class RdsSetup
     /// </summary>
     private static string Short(string s) => s.Length <= 400 ? s.Trim() : s[..400] + "...";
 
-    [System.Text.RegularExpressions.GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9.\\-]{0,62}$")]
-    private static partial System.Text.RegularExpressions.Regex ServerNameRegex();
+    private static readonly System.Text.RegularExpressions.Regex ServerName = new("^[A-Za-z0-9][A-Za-z0-9.\\-]{0,62}$");
+    private static System.Text.RegularExpressions.Regex ServerNameRegex() => ServerName;
 }

@@ -7,7 +7,7 @@ public enum StepState
     Done,
 
     /// <summary>Yellow - it still has to be done.</summary>
-    ToDo,
+    Todo,
 
     /// <summary>Amber - configured, but not quite the recommendation.</summary>
     Warning,

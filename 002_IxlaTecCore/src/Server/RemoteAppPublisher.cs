@@ -179,7 +179,7 @@ public sealed partial class RemoteAppPublisher
                     Alias = alias,
                     Name = _registry.GetValue(key, "Name") as string ?? alias,
                     Path = path,
-                    CommandLine = _registry.GetValue(key, "CommandLineSetting") is int cl && Enum.IsDefined(typeof(CommandLineSetting), cl) ? (CommandLineSetting)cl : CommandLineSetting.DoNotAllow,
+                    CommandLine = _registry.GetValue(key, "CommandLineSetting") is int cl && Enum.IsDefined(typeof(CommandLineSetting), cl) ? (CommandLineSetting)cl : CommandLineSetting.NotAllowed,
                     RequiredCommandLine = cmdline,
                 });
         }
@@ -430,12 +430,12 @@ public sealed partial class RemoteAppPublisher
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return []; }
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[A-Za-z0-9_]{1,30}$")]
-    private static partial System.Text.RegularExpressions.Regex AliasRegex();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^busy(win)?\d*\.exe$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex BusyMainRegex();
+    private static readonly System.Text.RegularExpressions.Regex Alias = new(@"^[A-Za-z0-9_]{1,30}$");
+    private static System.Text.RegularExpressions.Regex AliasRegex() => Alias;
+    private static readonly System.Text.RegularExpressions.Regex BusyMain = new(@"^busy(win)?\d*\.exe$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+    private static System.Text.RegularExpressions.Regex BusyMainRegex() => BusyMain;
 
     // The target is taken as whatever is quoted after the switch.
-    [System.Text.RegularExpressions.GeneratedRegex("^" + LaunchSwitch + " \"(?<path>[^\"]+)\"$")]
-    private static partial System.Text.RegularExpressions.Regex LaunchRegex();
+    private static readonly System.Text.RegularExpressions.Regex Launch = new("^" + LaunchSwitch + " \"(?<path>[^\"]+)\"$");
+    private static System.Text.RegularExpressions.Regex LaunchRegex() => Launch;
 }

@@ -12,12 +12,6 @@ namespace IxlaTec.Core.Server;
 /// start type through sc.exe, because ServiceController cannot change it.
 /// </para>
 /// </summary>
-public interface IServiceControl
-{
-    void SetStartType(string serviceName, string startType);
-    void Start(string serviceName);
-}
-
 public sealed class WindowsServiceControl : IServiceControl
 {
     public void SetStartType(string serviceName, string startType)

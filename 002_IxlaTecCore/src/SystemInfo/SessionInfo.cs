@@ -12,11 +12,8 @@ public static partial class SessionInfo
     /// </summary>
     private const int SmRemotesession = 0x1000;
 
-    /// <summary>
-    /// LibraryImport produces the marshalling at compile time, which is why the class is partial.
-    /// </summary>
-    [LibraryImport("user32.dll")]
-    private static partial int GetSystemMetrics(int index);
+    [DllImport("user32.dll")]
+    private static extern int GetSystemMetrics(int index);
 
     /// <summary>True when this process is a Remote Desktop Services (RDP) session.</summary>
     public static bool IsRemoteDesktopSession =>
