@@ -7,15 +7,15 @@ namespace IxlaTec;
 /// </summary>
 internal sealed class ConnectionDialog : Form
 {
-    private readonly TextBox _name;
-    private readonly TextBox _address;
-    private readonly TextBox _user;
-    private readonly CheckBox _askPassword;
-    private readonly CheckBox _printers;
-    private readonly CheckBox _shareFolder;
-    private readonly ComboBox _shareDrive;
-    private readonly Label _shareInfo;
-    private readonly Label _error;
+    private readonly TextBox _name = new() { Width = 320 };
+    private readonly TextBox _address = new() { Width = 320 };
+    private readonly TextBox _user = new() { Width = 320 };
+    private readonly CheckBox _askPassword = new() { Text = "Ask for the password every time", AutoSize = true };
+    private readonly CheckBox _printers = new() { Text = "Use this PC's printers on the remote computer", AutoSize = true, Checked = true };
+    private readonly CheckBox _shareFolder = new() { Text = "Share a folder for exports and PDFs (NortaLor Remote Files)", AutoSize = true };
+    private readonly ComboBox _shareDrive = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 70 };
+    private readonly Label _shareInfo = new() { AutoSize = true, ForeColor = UiStyle.Muted, MaximumSize = new System.Drawing.Size(440, 0) };
+    private readonly Label _error = new() { AutoSize = true, ForeColor = UiStyle.Bad, MaximumSize = new System.Drawing.Size(440, 0) };
 
     /// <summary>What the connection is called (cleaned up).</summary>
     public string ConnectionName { get; private set; } = "";
@@ -39,7 +39,7 @@ internal sealed class ConnectionDialog : Form
     /// Name of the connection being edited, or null to start a new one. Sets the window
     /// title and the initial name; the name can always be changed.
     /// </param>
-    public ConnectionDialog(string? existingName, RdpFile? existing)
+    public ConnectionDialog(string? existingName = null, RdpFile? existing = null)
     {
         Text = existingName is null ? "New connection" : "Edit connection";
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -59,9 +59,9 @@ internal sealed class ConnectionDialog : Form
             _askPassword.Checked = existing.AlwaysAskPassword;
         }
 
-        // Only ready local drives (fixed or removable).
+        // Only ready local drives (fixed or removable) that have a letter.
         foreach (var d in System.IO.DriveInfo.GetDrives()
-                     .Where(d => d.IsReady && d.DriveType is System.IO.DriveType.Removable or System.IO.DriveType.Fixed))
+                     .Where(d => d.IsReady && d.DriveType is System.IO.DriveType.Removable or System.IO.DriveType.Fixed && d.Name.IndexOf(':') == 1))
         {
             // Keeps only the letter and colon, e.g. "D:\" becomes "D:", which is the form compared
             // against "C:" and the saved drive below.

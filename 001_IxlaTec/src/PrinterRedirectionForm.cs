@@ -329,8 +329,8 @@ internal sealed class PrinterRedirectionForm : Form
         {
             string result = finding.Severity switch
             {
-                Severity.Bad => "Problem",
-                Severity.Warn => "Warning",
+                Severity.Problem => "Problem",
+                Severity.Warning => "Warning",
                 Severity.Ok => "OK",
                 _ => "Info",
             };
@@ -341,8 +341,8 @@ internal sealed class PrinterRedirectionForm : Form
             item.SubItems.Add(ReportWriter.ScopeText(finding.Scope));
             item.ForeColor = finding.Severity switch
             {
-                Severity.Bad => UiStyle.Bad,
-                Severity.Warn => UiStyle.Warn,
+                Severity.Problem => UiStyle.Bad,
+                Severity.Warning => UiStyle.Warn,
                 Severity.Ok => UiStyle.Ok,
                 _ => UiStyle.Muted,
             };

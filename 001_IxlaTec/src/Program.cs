@@ -48,7 +48,7 @@ static class Program
         // stored host checks.
         if (connection != null && !store.Exists(connection)) connection = null;
         var collector = ClientCollector.CreateDefault();
-        var snapshot = collector.CollectLocal(connection, store, includeLocalTcp: false, hostSnapshot: RemoteCheckStore.Load(connection));
+        var snapshot = collector.CollectLocal(connection, store, sessionRunning: false, remote: RemoteCheckStore.Load(connection));
         // Blocks on the network step so Main can return an exit code.
         snapshot = collector.AddNetworkAsync(snapshot).GetAwaiter().GetResult();
 

@@ -232,8 +232,8 @@ internal sealed class ServerConsoleForm : Form
         Row("Computer", Environment.MachineName, System.Drawing.Color.Black);
         Row("Windows", info.Windows.ToString(), System.Drawing.Color.Black);
         Row("Multi-user mode", ServerOverview.Describe(info.Mode),
-            info.Mode is MultiUserMode.Enabled or MultiUserMode.LikelyEnabled ? UiStyle.Ok
-            : info.Mode == MultiUserMode.Client ? UiStyle.Bad : UiStyle.Warn);
+            info.Mode is MultiUserMode.RemoteDesktopServices or MultiUserMode.RdpWrapper ? UiStyle.Ok
+            : info.Mode == MultiUserMode.CannotHost ? UiStyle.Bad : UiStyle.Warn);
         Row("Remote Desktop", info.RemoteDesktopEnabled ? "On" : "OFF - turn it on in Remote Desktop settings",
             info.RemoteDesktopEnabled ? UiStyle.Ok : UiStyle.Bad);
         Row("Network Level Authentication", info.NetworkLevelAuthentication ? "Required (recommended)"
@@ -364,9 +364,9 @@ internal sealed class ServerConsoleForm : Form
             {
                 new Field("User name:"),
                 new Field("Full name:"),
-                new Field("Password:", Secret: true, Help: "At least 8 characters. Windows' password policy also applies."),
-                new Field("Confirm password:", Secret: true),
-                new Field("Allow this user to connect with Remote Desktop", "1", Checkbox: true)
+                new Field("Password:", Password: true, Hint: "At least 8 characters. Windows' password policy also applies."),
+                new Field("Confirm password:", Password: true),
+                new Field("Allow this user to connect with Remote Desktop", "1", Check: true)
             },
             validate: a => LocalUserManager.ValidateNewUser(a[0].Trim(), a[2], a[3]));
         if (dialog.ShowDialog(this) != DialogResult.OK)
@@ -378,7 +378,7 @@ internal sealed class ServerConsoleForm : Form
         Act($"Create user {values[0].Trim()} (Remote Desktop: {(values[4] == "1" ? "yes" : "no")})",
             () =>
             {
-                _users.Create(values[0].Trim(), values[1].Trim(), values[2], grantRemoteDesktop: values[4] == "1");
+                _users.Create(values[0].Trim(), values[1].Trim(), values[2], allowRemoteDesktop: values[4] == "1");
                 return null;
             }, RefreshUsers);
     }
@@ -390,7 +390,7 @@ internal sealed class ServerConsoleForm : Form
             return;
         using var dialog = new FieldDialog("Reset password - " + user.Name,
             "The user must use the new password at their next Remote Desktop login.",
-            new[] { new Field("New password:", Secret: true), new Field("Confirm password:", Secret: true) },
+            new[] { new Field("New password:", Password: true), new Field("Confirm password:", Password: true) },
             validate: a => LocalUserManager.ValidateNewUser(user.Name, a[0], a[1]));
         if (dialog.ShowDialog(this) != DialogResult.OK)
             return;
@@ -659,10 +659,10 @@ internal sealed class ServerConsoleForm : Form
             new[]
             {
                 new Field("Display name:", first.Name ?? ""),
-                new Field("Short name:", first.Alias ?? "", Help: "Letters, digits or _ only, e.g. BUSY or TallyPrime."),
-                new Field("Program (.exe):", first.Path ?? "", Help: "Full path, e.g. C:\\BusyWin\\Busy21.exe or C:\\Program Files\\TallyPrime\\tally.exe"),
-                new Field("Start in the program's own folder (needed for BUSY and other older programs)", "1", Checkbox: true,
-                    Help: "Works like 'Start in' on a desktop shortcut. Windows otherwise starts RemoteApps in System32.")
+                new Field("Short name:", first.Alias ?? "", Hint: "Letters, digits or _ only, e.g. BUSY or TallyPrime."),
+                new Field("Program (.exe):", first.Path ?? "", Hint: "Full path, e.g. C:\\BusyWin\\Busy21.exe or C:\\Program Files\\TallyPrime\\tally.exe"),
+                new Field("Start in the program's own folder (needed for BUSY and other older programs)", "1", Check: true,
+                    Hint: "Works like 'Start in' on a desktop shortcut. Windows otherwise starts RemoteApps in System32.")
             },
             validate: a =>
             {
@@ -676,7 +676,7 @@ internal sealed class ServerConsoleForm : Form
                 }
                 return problems;
             },
-            confirm: d =>
+            extra: d =>
             {
                 var browse = new Button { Text = "Browse...", AutoSize = true, Dock = DockStyle.Bottom };
                 browse.Click += (_, _) =>
@@ -749,7 +749,7 @@ internal sealed class ServerConsoleForm : Form
             "Creates a .rdp file for the customer. On their PC: NortaLor Remote > Import .rdp. Printer redirection is turned on. No user name or password is stored in it.",
             new[]
             {
-                new Field("Address customers connect to:", address, Help: "Tailscale 100.x.y.z address recommended. Do not use a public internet IP.")
+                new Field("Address customers connect to:", address, Hint: "Tailscale 100.x.y.z address recommended. Do not use a public internet IP.")
             },
             validate: v => HostAddress.TryParse(v[0], out _, out var error) ? Array.Empty<string>() : new[] { "Address: " + error });
         if (dialog.ShowDialog(this) != DialogResult.OK)
@@ -767,7 +767,7 @@ internal sealed class ServerConsoleForm : Form
         if (save.ShowDialog(this) != DialogResult.OK)
             return;
         // An unknown edition is treated as a client edition.
-        RemoteAppPublisher.CreateConnectionFile(host, app, client: _info?.IsClientEdition ?? true).Save(save.FileName);
+        RemoteAppPublisher.CreateConnectionFile(host, app, hostIsClientEdition: _info?.IsClientEdition ?? true).Save(save.FileName);
         // Export bypasses Act, so it is audited here. An exception from Save is not caught by this
         // method.
         _audit.Write($"Export RemoteApp connection file for {app.Alias} ({host})", "OK");
@@ -793,7 +793,7 @@ internal sealed class ServerConsoleForm : Form
             {
                 if (!Confirm("Set the Print Spooler service to Automatic and start it?"))
                     return;
-                Act("Start Print Spooler (Automatic)", () => _config.EnsureServiceRunning("Spooler", automatic: true), RefreshOverview);
+                Act("Start Print Spooler (Automatic)", () => _config.EnsureServiceRunning("Spooler", automaticStart: true), RefreshOverview);
             }),
             ("Start Port Redirector", () =>
             {
@@ -802,7 +802,7 @@ internal sealed class ServerConsoleForm : Form
                     return;
                 // Manual matches the Windows default for this service; the Spooler above is set to
                 // Automatic instead.
-                Act("Start UmRdpService (Manual)", () => _config.EnsureServiceRunning("UmRdpService", automatic: false), RefreshOverview);
+                Act("Start UmRdpService (Manual)", () => _config.EnsureServiceRunning("UmRdpService", automaticStart: false), RefreshOverview);
             }),
             ("Block remote users from this PC's printers...", () => SetHostPrintersBlocked(blocked: true)),
             ("Allow remote users again...", () => SetHostPrintersBlocked(blocked: false)),
@@ -1013,8 +1013,8 @@ internal sealed class ServerConsoleForm : Form
         _licenseState.Text = status.Message;
         _licenseState.ForeColor = status.State switch
         {
-            LicenseState.Valid when status.DaysLeft <= 15 => UiStyle.Warn,
-            LicenseState.Valid => UiStyle.Ok,
+            LicenseState.Licensed when status.DaysLeft <= 15 => UiStyle.Warn,
+            LicenseState.Licensed => UiStyle.Ok,
             LicenseState.Trial => UiStyle.Warn,
             LicenseState.Expired or LicenseState.Invalid => UiStyle.Bad,
             _ => UiStyle.Bad
@@ -1023,7 +1023,7 @@ internal sealed class ServerConsoleForm : Form
         var count = 0;
         // An empty user name and int.MaxValue as the limit are passed to count the current
         // sessions; an error listing them leaves the count at 0.
-        try { count = LicenseEvaluator.CanStart(_sessions.List(), user: "", int.MaxValue).Count; }
+        try { count = LicenseEvaluator.CanStart(_sessions.List(), currentUser: "", int.MaxValue).CurrentUsers; }
         catch (System.ComponentModel.Win32Exception) { }
 
         _licenseGrid.SuspendLayout();
@@ -1066,9 +1066,9 @@ internal sealed class ServerConsoleForm : Form
         // EffectiveToday is used instead of the plain date, so expiry is judged against the date
         // the licence store works out from its own records.
         var today = _license.EffectiveToday(DateOnly.FromDateTime(DateTime.Today));
-        var check = LicenseEvaluator.Evaluate(key, firstSeen: null, today, _machineId, LicensePublicKey.Spki);
+        var check = LicenseEvaluator.Evaluate(key, trialStart: null, today, _machineId, LicensePublicKey.Spki);
         // A refused key is audited here with its state, because Act is never reached for it.
-        if (check.State != LicenseState.Valid)
+        if (check.State != LicenseState.Licensed)
         {
             _audit.Write("Activate license", "REFUSED: " + check.State);
             MessageBox.Show(this, check.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -1129,9 +1129,9 @@ internal sealed class ServerConsoleForm : Form
             return button;
         }
         Add("Install roles...", InstallRolesAsync, StepAction.InstallRoles);
-        Add("Restart server...", RestartAsync, StepAction.RestartServer);
-        Add("Set licensing...", SetLicensingAsync, StepAction.ConfigureLicensing);
-        Add("Open RD Licensing Manager", () => { Shell("licmgr.exe"); return Task.CompletedTask; }, StepAction.InstallRdsCals);
+        Add("Restart server...", RestartAsync, StepAction.Restart);
+        Add("Set licensing...", SetLicensingAsync, StepAction.SetLicensing);
+        Add("Open RD Licensing Manager", () => { Shell("licmgr.exe"); return Task.CompletedTask; }, StepAction.OpenLicensingManager);
         Add("Open Licensing Diagnoser", () => { Shell("lsdiag.msc"); return Task.CompletedTask; });
         Add("Refresh", RefreshRdsAsync);
         bar.Controls.Add(_rdsBusy);
@@ -1201,8 +1201,8 @@ internal sealed class ServerConsoleForm : Form
         // its action still has work for it to do.
         var blocked = steps.Any(s => s.State == StepState.Blocked);
         foreach (var (action, button) in _rdsButtons)
-            button.Enabled = !blocked && (action == StepAction.InstallRdsCals
-                ? steps.Any(s => s.Action == StepAction.InstallRdsCals)
+            button.Enabled = !blocked && (action == StepAction.OpenLicensingManager
+                ? steps.Any(s => s.Action == StepAction.OpenLicensingManager)
                 : steps.Any(s => s.Action == action));
     }
 
@@ -1264,7 +1264,7 @@ internal sealed class ServerConsoleForm : Form
             "Choose the type of RDS CALs you bought. " + (_rdsStatus?.PartOfDomain == true
                 ? "Per User CALs are tracked in Active Directory."
                 : "This server is not in a domain: Per Device is recommended, because Per User CALs can only be tracked with Active Directory."),
-            new[] { new Field("CAL type:", suggestMode == RdsLicensingMode.PerUser ? "Per User" : "Per Device", Choices: new[] { "Per Device", "Per User" }), new Field("Licence server:", Environment.MachineName, Help: "Usually this server, because the Licensing role was installed here.") },
+            new[] { new Field("CAL type:", suggestMode == RdsLicensingMode.PerUser ? "Per User" : "Per Device", Choices: new[] { "Per Device", "Per User" }), new Field("Licence server:", Environment.MachineName, Hint: "Usually this server, because the Licensing role was installed here.") },
             validate: v => new Regex(@"^[A-Za-z0-9][A-Za-z0-9.\-]{0,62}$").IsMatch(v[1].Trim()) ? Array.Empty<string>() : new[] { "Enter a computer name, e.g. BILLING-SERVER." });
         if (dialog.ShowDialog(this) != DialogResult.OK)
             return Task.CompletedTask;
