@@ -302,9 +302,13 @@ internal sealed class MainForm : Form
                 return;
             }
 
-            _status.Text = _savedLogins.Forget(address.Host)
+            // The details are refreshed first: ShowDetails puts the file's path in the status bar.
+            var deleted = _savedLogins.Forget(address.Host);
+            ShowDetails();
+            _status.Text = deleted
                 ? "Saved login for " + address.Host + " deleted."
                 : "The saved login could not be deleted.";
+            return;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
