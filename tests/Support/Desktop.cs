@@ -15,10 +15,26 @@ internal sealed class Desktop
     /// <summary>The text of every message box, and the title of every other window, in the order they opened.</summary>
     public readonly List<string> Shown = new();
 
+    /// <summary>
+    /// One UI thread for every test: Mono's Windows Forms hands async continuations to the
+    /// thread that first used it.
+    /// </summary>
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = StartUiThread();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var item in work.GetConsumingEnumerable()) item(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
     public static void Run(Action<Desktop> body, params Action<Form>[] answers)
     {
         Exception? error = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
             try
             {
@@ -27,19 +43,21 @@ internal sealed class Desktop
                 using var timer = new System.Windows.Forms.Timer { Interval = 50 };
                 timer.Tick += (_, _) => desktop.AnswerNewWindows(ref error);
                 timer.Start();
+                ThreadExceptionEventHandler onError = (_, e) => error ??= e.Exception;
+                Application.ThreadException += onError;
                 try { body(desktop); }
                 finally
                 {
+                    Application.ThreadException -= onError;
                     foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
                 }
                 if (desktop._answers.Count > 0)
                     throw new Exception(desktop._answers.Count + " answer(s) were not used; shown: " + string.Join(" | ", desktop.Shown));
             }
             catch (Exception e) { error ??= e; }
+            finally { done.Set(); }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        if (!thread.Join(TimeSpan.FromSeconds(120))) throw new TimeoutException("The windows did not finish.");
+        if (!done.Wait(TimeSpan.FromSeconds(120))) throw new TimeoutException("The windows did not finish.");
         if (error is not null) throw new Exception(error.Message, error);
     }
 
