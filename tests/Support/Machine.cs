@@ -59,6 +59,18 @@ internal static class Machine
         return (process.ExitCode, output);
     }
 
+    /// <summary>The built server, TorraRel.exe, run under Mono as its own process; returns its exit code.</summary>
+    public static int Server(params string[] args)
+    {
+        // Output is not captured: a program it starts would hold the pipe open.
+        using var process = Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Bin, "TorraRel.exe") }.Concat(args).Select(a => "\"" + a + "\"")))
+        {
+            UseShellExecute = false,
+        })!;
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
     /// <summary>A program file (a script, as the stand-ins' programs are) that stays open until killed.</summary>
     public static string Program(string name, string body = "sleep 600")
     {
