@@ -50,13 +50,6 @@ public class ConsoleTests
         return page;
     }
 
-    private static Action<Form> Fill(params string[] values) => dialog =>
-    {
-        var inputs = All<TextBox>(dialog).ToList();
-        for (var i = 0; i < values.Length; i++) inputs[i].Text = values[i];
-        Click(dialog, "OK");
-    };
-
     [Fact]
     public void Console_starts_the_trial_once_loads_every_tab_and_refreshes_sessions()
     {

@@ -111,6 +111,14 @@ internal sealed class Desktop
 
     public static Action<Form> Press(DialogResult result) => form => form.DialogResult = result;
 
+    /// <summary>Types the values into a dialog's text boxes, in order, and presses OK.</summary>
+    public static Action<Form> Fill(params string[] values) => dialog =>
+    {
+        var inputs = All<TextBox>(dialog).ToList();
+        for (var i = 0; i < values.Length; i++) inputs[i].Text = values[i];
+        Click(dialog, "OK");
+    };
+
     /// <summary>Chooses <paramref name="path"/> in an open or save file dialog.</summary>
     public static Action<Form> ChooseFile(string path) => form =>
     {

@@ -374,7 +374,8 @@ public sealed partial class RemoteAppPublisher
         var drives = new[] {
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-            Path.GetPathRoot(Environment.SystemDirectory) ?? @"C:\",
+            // An unknown system folder (empty under Mono) has no root; GetPathRoot would throw for it here.
+            (Environment.SystemDirectory.Length > 0 ? Path.GetPathRoot(Environment.SystemDirectory) : null) ?? @"C:\",
         }.Where(r => !string.IsNullOrEmpty(r)).Distinct(StringComparer.OrdinalIgnoreCase);
 
         // The same executable found by two roots is returned only once, compared ignoring case.
