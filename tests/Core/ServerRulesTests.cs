@@ -174,6 +174,16 @@ public class ServerRulesTests
         Assert.Equal(new[] { "UmRdpService=demand", "start UmRdpService" }, services.Calls);
     }
 
+    [Fact]
+    public void New_user_form_rules()
+    {
+        Assert.Empty(LocalUserManager.ValidateNewUser("shop1", "Counter#2026", "Counter#2026"));
+        Assert.Equal(3, LocalUserManager.ValidateNewUser("shop1.", "short", "other").Count);
+        Assert.Single(LocalUserManager.ValidateNewUser("a@b", "Counter#2026", "Counter#2026"));
+        Assert.Equal(new[] { "Password must not contain the user name." }, LocalUserManager.ValidateNewUser("shop", "myShop2026!", "myShop2026!"));
+        Assert.Empty(LocalUserManager.ValidateNewUser("al", "al2026al2026", "al2026al2026"));
+    }
+
     private sealed class RecordingServices : IServiceControl
     {
         public readonly List<string> Calls = new();

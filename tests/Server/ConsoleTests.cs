@@ -199,6 +199,47 @@ public class ConsoleTests
         Assert.Contains("Disconnect session 2 (shop1)\tOK", audited);
         Assert.Contains("Log off session 3 (shop2)\tOK", audited);
     }
+
+    [Fact]
+    public void Printing_tab_lists_failed_printers_and_changes_the_host_as_allowed()
+    {
+        var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        Machine.Write("events/Microsoft-Windows-TerminalServices-Printers_Admin.txt",
+            $"{now}\t1111\tTVS RP 3160 Gold\tBill", $"{now}\t1111\tTVS RP 3160 Gold\tbill", $"{now}\t1111\tMicrosoft Print To PDF\tMicrosoft Print to PDF");
+        Machine.Write("services.txt", "Spooler\tPrint Spooler\tStopped\tDisabled", "UmRdpService\tRemote Desktop Services UserMode Port Redirector\tStopped\tDisabled");
+        Registry.SetValue(PrinterRedirectionPolicy.PolicyKey, "fDisableCpm", 1, RegistryValueKind.DWord);
+        Run(d =>
+        {
+            var form = Open(d);
+            var page = Tab(form, "Printing");
+            var text = Field<TextBox>(form, "_printing").Text;
+            Assert.Contains("  ✖ Bill: driver 'TVS RP 3160 Gold' is not installed on this computer (2 time(s)", text);
+            Assert.Contains("  (Ignored: Microsoft Print to PDF - virtual printers.)", text);
+            Assert.Contains("Do not allow client printer redirection (policy fDisableCpm): 1", text);
+            Assert.Contains("[Problem] The remote computer blocks client printer redirection", text);
+            Assert.Contains("[Problem] Print Spooler is not running on the remote computer", text);
+
+            Click(page, "Allow client printer redirection");
+            Registry.DeleteValue(PrinterRedirectionPolicy.PolicyKey, "fDisableCpm");
+            Click(page, "Allow client printer redirection");
+            Click(page, "Start Print Spooler");
+            Click(page, "Start Port Redirector");
+            Click(page, "Block remote users from this PC's printers...");
+            Assert.DoesNotContain("[Problem] Print Spooler is not running", Field<TextBox>(form, "_printing").Text);
+            Assert.StartsWith("Group Policy 'Do not allow client printer redirection' is Enabled", d.Shown[1]);
+            Assert.Equal(new[]
+            {
+                "Client printer redirection is allowed on the RDP-Tcp listener. Users must reconnect for it to take effect.",
+                "Spooler is set to Automatic and started.",
+                "UmRdpService is set to Manual and started.",
+                "No printers installed on this computer were found.",
+            }, new[] { d.Shown[3], d.Shown[5], d.Shown[7], d.Shown[8] });
+        }, Press(DialogResult.Yes), Press(DialogResult.OK), Press(DialogResult.Yes), Press(DialogResult.OK), Press(DialogResult.Yes), Press(DialogResult.OK),
+           Press(DialogResult.Yes), Press(DialogResult.OK), Press(DialogResult.OK));
+        Assert.Equal(0, Registry.GetValue(PrinterRedirectionPolicy.ListenerKey, "fDisableCpm"));
+        Assert.Equal("Spooler\tPrint Spooler\tRunning\tAutomatic\nUmRdpService\tRemote Desktop Services UserMode Port Redirector\tRunning\tManual\n", Machine.Read("services.txt"));
+        Assert.Contains("Allow client printer redirection (RDP-Tcp fDisableCpm=0)\tFAILED: Group Policy", Audited());
+    }
 }
 
 /// <summary>Changes a registry value of the tests' machine as Windows' own settings would.</summary>
