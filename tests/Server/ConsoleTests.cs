@@ -116,7 +116,8 @@ public class ConsoleTests
         Registry.SetValue(PrinterRedirectionPolicy.TermServiceParametersKey, "ServiceDll", @"%ProgramFiles%\RDP Wrapper\rdpwrap.dll", RegistryValueKind.ExpandString);
         Run(d =>
         {
-            var rows = Rows(Field<TableLayoutPanel>(Open(d), "_overview"));
+            var form = Open(d);
+            var rows = Rows(Field<TableLayoutPanel>(form, "_overview"));
             Assert.StartsWith("Windows 11 Pro 23H2 (build 22631.4317, edition Professional", rows["Windows"]);
             Assert.StartsWith("Several users at once through RDP Wrapper.", rows["Multi-user mode"]);
             Assert.Equal("On", rows["Remote Desktop"]);
@@ -128,6 +129,8 @@ public class ConsoleTests
             Assert.Equal("Print Spooler (Spooler): Running, start type Automatic", rows["Print Spooler"]);
             Assert.Equal("Allowed", rows["Client printers"]);
             Assert.Equal("Not installed", rows["Tailscale"]);
+            Click(Tab(form, "Overview"), "Open Remote Desktop settings");
+            d.WaitFor(() => Machine.Read("opened.txt").Contains("ms-settings:remotedesktop"), "Remote Desktop settings");
         });
     }
 
