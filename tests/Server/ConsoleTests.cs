@@ -144,7 +144,8 @@ public class ConsoleTests
             d.WaitFor(() => Field<ListView>(form, "_rdsSteps").Items.Count > 0, "the RDS status");
             Assert.Equal(new[] { "✖ Blocked|Windows Server" }, Field<ListView>(form, "_rdsSteps").Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.SubItems[1].Text));
 
-            new RegistryValueSetter().Set(@"software/microsoft/windows nt/currentversion", "ProductName", "Windows Server 2022 Standard");
+            using (var version = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                version.SetValue("ProductName", "Windows Server 2022 Standard");
             Click(page, "Refresh");
             d.WaitFor(() => Items(Field<ListView>(form, "_rdsSteps"), 1).Contains("Read server status"), "the status read");
             var steps = Field<ListView>(form, "_rdsSteps").Items.Cast<ListViewItem>().ToList();
@@ -242,15 +243,5 @@ public class ConsoleTests
         Assert.Equal(0, Registry.GetValue(PrinterRedirectionPolicy.ListenerKey, "fDisableCpm"));
         Assert.Equal("Spooler\tPrint Spooler\tRunning\tAutomatic\nUmRdpService\tRemote Desktop Services UserMode Port Redirector\tRunning\tManual\n", Machine.Read("services.txt"));
         Assert.Contains("Allow client printer redirection (RDP-Tcp fDisableCpm=0)\tFAILED: Group Policy", Audited());
-    }
-}
-
-/// <summary>Changes a registry value of the tests' machine as Windows' own settings would.</summary>
-internal sealed class RegistryValueSetter
-{
-    public void Set(string key, string name, string value)
-    {
-        using var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key.Replace('/', '\\'));
-        k.SetValue(name, value);
     }
 }

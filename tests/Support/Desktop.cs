@@ -132,17 +132,9 @@ internal sealed class Desktop
     public static IEnumerable<T> All<T>(Control root) where T : Control =>
         root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(All<T>(c)));
 
-    public static void Click(Control root, string text)
-    {
-        var control = All<Control>(root).First(c => c is Button or LinkLabel && c.Text.Replace("&&", "&") == text);
-        if (control is Button button) button.PerformClick();
-        else control.GetType().GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(control, new object[] { new LinkLabelLinkClickedEventArgs(((LinkLabel)control).Links[0]) });
-    }
+    public static void Click(Control root, string text) =>
+        All<Button>(root).First(b => b.Text.Replace("&&", "&") == text).PerformClick();
 
     public static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
-
-    public static object? Call(object owner, string method, params object[] args) =>
-        owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(owner, args);
 }
