@@ -65,8 +65,10 @@ public class AppMenuTests
         using var menu = Process.Start(new ProcessStartInfo(Path.Combine(Machine.Repo, "stubs", "run"), "server --menu") { UseShellExecute = false })!;
         try
         {
-            var window = Machine.Run("timeout", "30", "xdotool", "search", "--sync", "--name", "NortaLor Apps").Output.Trim();
+            var window = Machine.Run("timeout", "30", "xdotool", "search", "--sync", "--name", "NortaLor Apps").Output.Trim().Split('\n').Last();
             Machine.Run("xdotool", "windowfocus", "--sync", window);
+            // Keys pressed before the window is ready for them are lost.
+            Thread.Sleep(1500);
             Machine.Run("xdotool", "key", "space");
             Assert.True(SpinWait.SpinUntil(() => Log.Contains("started " + busy), 15000), Log);
             Machine.Run("xdotool", "key", "Tab", "key", "space");
