@@ -62,10 +62,12 @@ public class AppMenuTests
         var quick = Machine.Program("quick.exe", "exit 3");
         Publish("BUSY", busy);
         Publish("Quick", quick);
+        var menus = Machine.Windows("NortaLor Apps");
+        var checks = Machine.Windows("Remote Computer Check");
         using var menu = Process.Start(new ProcessStartInfo(Path.Combine(Machine.Repo, "stubs", "run"), "server --menu") { UseShellExecute = false })!;
         try
         {
-            var window = Machine.Run("timeout", "30", "xdotool", "search", "--sync", "--name", "NortaLor Apps").Output.Trim().Split('\n').Last();
+            var window = Machine.NewWindow("NortaLor Apps", menus);
             Machine.Run("xdotool", "windowfocus", "--sync", window);
             // Keys pressed before the window is ready for them are lost.
             Thread.Sleep(1500);
@@ -74,7 +76,7 @@ public class AppMenuTests
             Machine.Run("xdotool", "key", "Tab", "key", "space");
             Assert.True(SpinWait.SpinUntil(() => Log.Contains($"WARNING {quick} closed"), 15000), Log);
             Machine.Run("xdotool", "key", "Tab", "key", "Return");
-            Assert.Equal(0, Machine.Run("timeout", "30", "xdotool", "search", "--sync", "--name", "Remote Computer Check").Exit);
+            Machine.NewWindow("Remote Computer Check", checks);
             Thread.Sleep(21000);
             Assert.DoesNotContain($"WARNING {busy}", Log);
             Assert.Contains("programs offered: BUSY, Quick", Log);

@@ -48,16 +48,14 @@ public class SwitchTests
         Assert.Contains("REFUSED: Invalid", Log);
 
         // With --report-pid a refusal exits with -1, which Linux keeps as 255; the message is answered with Enter.
-        string[] Windows() => Machine.Run("xdotool", "search", "--name", "^NortaLor Remote$").Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-        var earlier = Windows();
+        var earlier = Machine.Windows("^NortaLor Remote$");
         var launcher = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
             $"\"{Path.Combine(Machine.Bin, "TorraRel.exe")}\" --launch \"{program}\" --report-pid") { UseShellExecute = false })!;
-        string? window = null;
-        Assert.True(SpinWait.SpinUntil(() => (window = Windows().Except(earlier).LastOrDefault()) is not null, 30000));
+        var window = Machine.NewWindow("^NortaLor Remote$", earlier);
         // A key pressed before the box is ready for it is lost, so Enter is pressed until it closes.
         for (var i = 0; i < 15 && !launcher.HasExited; i++)
         {
-            Machine.Run("xdotool", "windowfocus", "--sync", window!, "key", "Return");
+            Machine.Run("xdotool", "windowfocus", "--sync", window, "key", "Return");
             launcher.WaitForExit(2000);
         }
         Assert.True(launcher.HasExited);

@@ -71,6 +71,18 @@ internal static class Machine
         return process.ExitCode;
     }
 
+    /// <summary>The X windows with a title that matches <paramref name="title"/> (xdotool's pattern).</summary>
+    public static string[] Windows(string title) =>
+        Run("xdotool", "search", "--name", title).Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+
+    /// <summary>Waits for a window that was not there before, in another process, and gives its id.</summary>
+    public static string NewWindow(string title, string[] before)
+    {
+        string? window = null;
+        return SpinWait.SpinUntil(() => (window = Windows(title).Except(before).LastOrDefault()) is not null, 30000)
+            ? window! : throw new TimeoutException("No window " + title);
+    }
+
     /// <summary>A program file (a script, as the stand-ins' programs are) that stays open until killed.</summary>
     public static string Program(string name, string body = "sleep 600")
     {
