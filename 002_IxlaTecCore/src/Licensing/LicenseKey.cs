@@ -12,7 +12,7 @@ namespace IxlaTec.Core.Licensing;
 /// </summary>
 public static class LicenseKey
 {
-    public const string Prefix = "BBR1-";
+    private const string Prefix = "BBR1-";
 
     /// <summary>Keys arrive pasted from mail or chat, broken over lines: white space is dropped.</summary>
     public static string Normalize(string key) => new((key ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray());

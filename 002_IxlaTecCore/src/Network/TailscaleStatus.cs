@@ -35,7 +35,7 @@ public sealed record TailscaleStatus
             || (p.DnsName.Length > 0 && p.DnsName.Split('.')[0].Equals(address.Host, StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>Reads the JSON of <c>tailscale status --json</c>.</summary>
-    public static TailscaleStatus Parse(string json, ServiceState serviceState)
+    internal static TailscaleStatus Parse(string json, ServiceState serviceState)
     {
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;

@@ -67,8 +67,6 @@ public sealed class ConnectionStore
     {
         var file = new RdpFile();
         file.SetString("full address", address.ToString());
-        file.SetInt("screen mode id", 2);
-        file.SetInt("authentication level", 2);
         return file;
     }
 }

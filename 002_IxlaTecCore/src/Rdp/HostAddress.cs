@@ -12,7 +12,7 @@ namespace IxlaTec.Core.Rdp;
 /// </summary>
 public sealed class HostAddress
 {
-    public const int DefaultPort = 3389;
+    private const int DefaultPort = 3389;
 
     private static readonly Regex HostNamePattern =
         new(@"^(?=.{1,253}$)([A-Za-z0-9]([A-Za-z0-9\-]{0,61}[A-Za-z0-9])?)(\.[A-Za-z0-9]([A-Za-z0-9\-]{0,61}[A-Za-z0-9])?)*\.?$");

@@ -7,10 +7,10 @@ namespace IxlaTec.Core.Rdp;
 /// </summary>
 public static class SharedFolder
 {
-    public const string FolderName = "NortaLor Remote Files";
+    private const string FolderName = "NortaLor Remote Files";
 
     /// <summary>Letters the server maps the folder to, in the order it tries them.</summary>
-    public static readonly IReadOnlyList<char> Letters = new[] { 'X', 'Y', 'W', 'V', 'U', 'T' };
+    private static readonly IReadOnlyList<char> Letters = new[] { 'X', 'Y', 'W', 'V', 'U', 'T' };
 
     /// <summary>The one drive the connection shares, or null when it shares none or several.</summary>
     public static char? SharedDrive(RdpFile file)
