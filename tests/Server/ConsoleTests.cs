@@ -67,7 +67,7 @@ public class ConsoleTests
             Open(d);
         });
         Assert.Equal(DateOnly.FromDateTime(DateTime.Today), new LicenseStore(Registry).TrialStart);
-        Assert.Single(Audited().Split('\n').Where(l => l.Contains("Trial started (3 days, 1 user)\tOK")));
+        Assert.Single(Audited().Split('\n'), l => l.Contains("Trial started (3 days, 1 user)\tOK"));
     }
 
     [Fact]
