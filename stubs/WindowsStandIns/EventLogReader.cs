@@ -66,7 +66,6 @@ public class EventLogReader : IDisposable
         var window = Regex.Match(query.Query, @"timediff\(@SystemTime\)\s*<=\s*(\d+)");
         var since = window.Success ? DateTime.Now - TimeSpan.FromMilliseconds(long.Parse(window.Groups[1].Value)) : DateTime.MinValue;
         var file = System.IO.Path.Combine("events", query.Path.Replace('/', '_') + ".txt");
-        Directory.CreateDirectory(System.IO.Path.Combine(StandInState.Folder, "events"));
         _events = new Queue<EventRecord>(StandInState.Read(file)
             .Where(r => r.Length >= 2)
             .Select(r => new EventRecord(int.Parse(r[1]), DateTime.ParseExact(r[0], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),

@@ -1,5 +1,6 @@
 // Stand-in for System.ServiceProcess.ServiceController off Windows: the services are the rows of
-// services.txt in the stand-ins' state folder (name, display name, state, start type).
+// services.txt in the stand-ins' state folder (name, display name, state, start type), which
+// stubs/seed writes for the default machine.
 namespace System.ServiceProcess;
 
 using WindowsStandIns;
@@ -33,13 +34,6 @@ public class ServiceController : IDisposable
 {
     internal const string File = "services.txt";
 
-    internal static readonly string[] Defaults =
-    {
-        "Spooler\tPrint Spooler\tRunning\tAutomatic",
-        "TermService\tRemote Desktop Services\tRunning\tManual",
-        "UmRdpService\tRemote Desktop Services UserMode Port Redirector\tRunning\tManual",
-    };
-
     private readonly string _name;
 
     public ServiceController(string name) => _name = name;
@@ -54,7 +48,7 @@ public class ServiceController : IDisposable
 
     public void Start()
     {
-        var rows = StandInState.Read(File, Defaults);
+        var rows = StandInState.Read(File);
         var row = Find(rows);
         if (row[3] == nameof(ServiceStartMode.Disabled))
             throw new InvalidOperationException($"Cannot start service {_name} on computer '.'.",
@@ -76,7 +70,7 @@ public class ServiceController : IDisposable
 
     public void Dispose() { }
 
-    private string[] Row() => Find(StandInState.Read(File, Defaults));
+    private string[] Row() => Find(StandInState.Read(File));
 
     private string[] Find(List<string[]> rows) =>
         rows.FirstOrDefault(r => r.Length >= 4 && r[0].Equals(_name, StringComparison.OrdinalIgnoreCase))

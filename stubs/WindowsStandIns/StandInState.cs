@@ -16,12 +16,12 @@ internal static class StandInState
         }
     }
 
-    /// <summary>The tab-separated rows of one state file, written with its default rows on first use.</summary>
-    public static List<string[]> Read(string file, params string[] defaultRows)
+    /// <summary>The tab-separated rows of one state file; none while it does not exist.</summary>
+    public static List<string[]> Read(string file)
     {
         var path = Path.Combine(Folder, file);
         if (!File.Exists(path))
-            File.WriteAllLines(path, defaultRows);
+            return new List<string[]>();
         return File.ReadAllLines(path).Where(l => l.Trim().Length > 0 && !l.StartsWith("#"))
             .Select(l => l.Split('\t')).ToList();
     }

@@ -104,13 +104,11 @@ static inline size_t to_utf16(const char *s, uint16_t *out)
     return n + 1;
 }
 
-/* Whether a service in services.txt (the ServiceController stand-in's state) is running; a
-   machine without that file has its default services running. */
+/* Whether a service in services.txt (the ServiceController stand-in's state) is running. */
 static inline int service_running(const char *name)
 {
     row_t rows[MAX_ROWS];
     int n = read_rows("services.txt", NULL, rows);
-    if (n == 0) return 1;
     for (int i = 0; i < n; i++)
         if (strcasecmp(rows[i].cols[0], name) == 0) return strcmp(rows[i].cols[2], "Running") == 0;
     return 0;
