@@ -14,13 +14,6 @@ public class MainWindowTests
 
     public MainWindowTests() => Machine.Reset();
 
-    private static void Save(string name, string text)
-    {
-        var path = Path.Combine(Machine.Scratch, name + ".rdp");
-        File.WriteAllText(path, text);
-        Store.Save(name, RdpFile.Load(path));
-    }
-
     private static string Details(MainForm form) => Field<Label>(form, "_details").Text;
 
     private static string Status(MainForm form) => Field<ToolStripStatusLabel>(form, "_status").Text;
@@ -30,8 +23,8 @@ public class MainWindowTests
     [Fact]
     public void Start_window_lists_connections_and_shows_the_selected_one()
     {
-        Save("Shop", "full address:s:127.0.0.1\r\nusername:s:shop1\r\nredirectprinters:i:1\r\n");
-        Save("Billing", "full address:s:localhost:3390\r\nremoteapplicationmode:i:1\r\nremoteapplicationname:s:Tally\r\nprompt for credentials:i:1\r\ndrivestoredirect:s:*\r\n");
+        Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\nusername:s:shop1\r\nredirectprinters:i:1\r\n");
+        Machine.SaveConnection("Billing", "full address:s:localhost:3390\r\nremoteapplicationmode:i:1\r\nremoteapplicationname:s:Tally\r\nprompt for credentials:i:1\r\ndrivestoredirect:s:*\r\n");
         Run(d =>
         {
             var form = d.Own(new MainForm());
@@ -87,7 +80,7 @@ public class MainWindowTests
     [Fact]
     public void Edit_renames_after_saving_the_new_file()
     {
-        Save("Shop", "full address:s:127.0.0.1\r\nusername:s:shop1\r\nsession bpp:i:32\r\n");
+        Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\nusername:s:shop1\r\nsession bpp:i:32\r\n");
         Run(d =>
         {
             var form = d.Own(new MainForm());
@@ -127,7 +120,7 @@ public class MainWindowTests
     [Fact]
     public void Delete_asks_first()
     {
-        Save("Shop", "full address:s:127.0.0.1\r\n");
+        Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\n");
         Run(d =>
         {
             var form = d.Own(new MainForm());
@@ -142,7 +135,7 @@ public class MainWindowTests
     [Fact]
     public void Connect_starts_mstsc_removes_a_conflicting_saved_login_and_shows_the_session()
     {
-        Save("Shop", "full address:s:127.0.0.1\r\nusername:s:shop1\r\n");
+        Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\nusername:s:shop1\r\n");
         Machine.Run("cmdkey.exe", "/generic:TERMSRV/127.0.0.1", "/user:PC\\owner", "/pass:x");
         Run(d =>
         {
@@ -161,7 +154,7 @@ public class MainWindowTests
     [Fact]
     public void Forget_saved_login_deletes_it_when_confirmed()
     {
-        Save("Shop", "full address:s:127.0.0.1\r\n");
+        Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\n");
         Machine.Run("cmdkey.exe", "/generic:TERMSRV/127.0.0.1", "/user:shop1", "/pass:x");
         Run(d =>
         {

@@ -19,13 +19,6 @@ public class PrinterWindowTests
 
     public PrinterWindowTests() => Machine.Reset();
 
-    private static void Save(string text)
-    {
-        var path = Path.Combine(Machine.Scratch, "Shop.rdp");
-        File.WriteAllText(path, text);
-        Store.Save("Shop", RdpFile.Load(path));
-    }
-
     /// <summary>The window as `--printers --connection Shop` opens it.</summary>
     private static PrinterRedirectionForm Open(Desktop d)
     {
@@ -43,7 +36,7 @@ public class PrinterWindowTests
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        Save($"full address:s:127.0.0.1:{port}\r\nredirectprinters:i:1\r\n");
+        Machine.SaveConnection("Shop", $"full address:s:127.0.0.1:{port}\r\nredirectprinters:i:1\r\n");
         Run(d =>
         {
             var form = Open(d);
@@ -75,7 +68,7 @@ public class PrinterWindowTests
     [Fact]
     public void Redirection_is_enabled_at_once_and_disabled_after_asking()
     {
-        Save("full address:s:127.0.0.1\r\n");
+        Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\n");
         Run(d =>
         {
             var form = Open(d);
@@ -94,7 +87,7 @@ public class PrinterWindowTests
     [Fact]
     public void Remote_check_is_imported_from_the_clipboard_or_a_file_and_other_text_is_refused()
     {
-        Save("full address:s:127.0.0.1\r\n");
+        Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\n");
         var host = new HostSnapshot
         {
             InRemoteSession = true,
@@ -121,7 +114,7 @@ public class PrinterWindowTests
     [Fact]
     public void Report_is_exported_from_the_window_and_written_without_one()
     {
-        Save("full address:s:127.0.0.1\r\nusername:s:shop1\r\n");
+        Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\nusername:s:shop1\r\n");
         var exported = Path.Combine(Machine.Scratch, "export.txt");
         Run(d => Click(Open(d), "Export diagnostic report..."), ChooseFile(exported));
         Assert.Contains("--- Printers on this PC ---", File.ReadAllText(exported));
@@ -140,7 +133,7 @@ public class PrinterWindowTests
     [Fact]
     public void Connection_file_and_printer_settings_open_in_windows()
     {
-        Save("full address:s:127.0.0.1\r\n");
+        Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\n");
         Run(d =>
         {
             var form = Open(d);

@@ -1,10 +1,9 @@
 extern alias server;
 using System.Diagnostics;
-using System.Reflection;
-using IxlaTec.Core.Licensing;
 using IxlaTec.Core.Server;
 using Xunit;
 using static IxlaTec.Tests.Desktop;
+using static IxlaTec.Tests.Server.ServerProgram;
 
 namespace IxlaTec.Tests.Server;
 
@@ -12,21 +11,18 @@ namespace IxlaTec.Tests.Server;
 [Collection(StandInsCollection.Name)]
 public class AppMenuTests
 {
-    private static readonly string LogFile = Path.Combine(new server::IxlaTec.LauncherLog().Directory, Environment.UserName + ".log");
     private static readonly string Launcher = Path.Combine(Machine.Repo, "003_IxlaTec", "bin", "Debug", "net48", "TorraRel.exe");
 
     public AppMenuTests()
     {
         Machine.Reset();
-        if (File.Exists(LogFile)) File.Delete(LogFile);
-        new LicenseStore(new LocalMachineRegistryStore()).EnsureTrialStarted(DateOnly.FromDateTime(DateTime.Today));
+        ServerProgram.ClearLog();
+        ServerProgram.StartTrial();
     }
 
     private static void Publish(string alias, string program) =>
         new RemoteAppPublisher(new LocalMachineRegistryStore()).Publish(
             new PublishedApp { Alias = alias, Name = alias, Path = program, StartInProgramFolder = true }, Launcher);
-
-    private static string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
 
     [Fact]
     public void Menu_shows_this_users_programs_and_greys_missing_ones()
@@ -34,7 +30,6 @@ public class AppMenuTests
         Publish("BUSY", Machine.Program("busy.exe"));
         Publish("Tally", Machine.Program("tally.exe"));
         File.Delete(Path.Combine(Machine.Scratch, "tally.exe"));
-        var main = typeof(server::IxlaTec.Server.ServerConsoleForm).Assembly.GetType("IxlaTec.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
         var buttons = new List<string>();
         var labels = new List<string>();
         Action<Form> look = menu => menu.BeginInvoke(new Action(() =>
@@ -45,9 +40,9 @@ public class AppMenuTests
         }));
         Run(d =>
         {
-            Assert.Equal(0, main.Invoke(null, new object[] { new[] { "--menu" } }));
+            Assert.Equal(0, ServerProgram.Main("--menu"));
             new AppMenuConfig(new LocalMachineRegistryStore()).Set(Environment.UserName, Array.Empty<string>());
-            Assert.Equal(0, main.Invoke(null, new object[] { new[] { "--menu" } }));
+            Assert.Equal(0, ServerProgram.Main("--menu"));
         }, look, look);
         Assert.Equal(new[] { "BUSY", "Tally\n(not installed) [greyed]" }, buttons);
         Assert.Contains("No shared folder: exports and PDFs stay on the remote computer. (On your PC: Edit the connection and tick 'Share a folder...'.)", labels);

@@ -1,11 +1,10 @@
 extern alias server;
-using System.Reflection;
 using IxlaTec.Core.Diagnostics;
 using IxlaTec.Core.Licensing;
 using IxlaTec.Core.Server;
-using Microsoft.Win32;
 using Xunit;
 using static IxlaTec.Tests.Desktop;
+using static IxlaTec.Tests.Server.ServerProgram;
 
 namespace IxlaTec.Tests.Server;
 
@@ -13,21 +12,11 @@ namespace IxlaTec.Tests.Server;
 [Collection(StandInsCollection.Name)]
 public class SwitchTests
 {
-    private static readonly string LogFile = Path.Combine(new server::IxlaTec.LauncherLog().Directory, Environment.UserName + ".log");
-
     public SwitchTests()
     {
         Machine.Reset();
-        if (File.Exists(LogFile)) File.Delete(LogFile);
+        ServerProgram.ClearLog();
     }
-
-    private static int Main(params string[] args) =>
-        (int)typeof(server::IxlaTec.Server.ServerConsoleForm).Assembly.GetType("IxlaTec.Program")!
-            .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { args })!;
-
-    private static string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
-
-    private static void StartTrial() => new LicenseStore(new LocalMachineRegistryStore()).EnsureTrialStarted(DateOnly.FromDateTime(DateTime.Today));
 
     [Fact]
     public void Launch_is_refused_without_a_trial_or_license_and_for_a_missing_program()

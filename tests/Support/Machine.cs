@@ -45,6 +45,14 @@ internal static class Machine
         File.WriteAllLines(Path.Combine(State, file), rows);
     }
 
+    /// <summary>Saves a connection, as the client's store keeps it, from the text of an .rdp file.</summary>
+    public static void SaveConnection(string name, string text)
+    {
+        var path = Path.Combine(Scratch, name + ".rdp");
+        File.WriteAllText(path, text);
+        new IxlaTec.Core.Rdp.ConnectionStore().Save(name, IxlaTec.Core.Rdp.RdpFile.Load(path));
+    }
+
     /// <summary>Runs a program to its end; returns its exit code and output.</summary>
     public static (int Exit, string Output) Run(string program, params string[] args)
     {
