@@ -112,7 +112,7 @@ internal sealed class MainForm : Form
         var buttonRow = new FlowLayoutPanel
         {
             Dock = DockStyle.Bottom,
-            Height = 52,
+            AutoSize = true,
             Padding = new Padding(10, 6, 0, 0),
         };
         buttonRow.Controls.Add(_connect);
@@ -142,9 +142,9 @@ internal sealed class MainForm : Form
         _connect.Click += (_, _) => Connect();
         _printers.Click += (_, _) => OpenPrinters();
         _forgetLogin.Click += (_, _) => ForgetSavedLogin();
-        // Tracker events come from process exit, which is raised off the UI thread, so the refresh
-        // is marshalled back with BeginInvoke before any control is touched.
-        _sessions.Changed += () => BeginInvoke(new Action(ShowDetails));
+        // Tracker events from a process exit are raised off the UI thread, so that refresh is
+        // marshalled back with BeginInvoke; a start (Connect) refreshes at once, before its message.
+        _sessions.Changed += () => { if (InvokeRequired) BeginInvoke(new Action(ShowDetails)); else ShowDetails(); };
 
         LoadList();
     }

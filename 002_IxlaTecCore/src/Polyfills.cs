@@ -2,11 +2,8 @@ using System.Globalization;
 
 namespace System
 {
-    /// <summary>
-    /// A calendar date without a time (netstandard2.0 lacks System.DateOnly): only the members
-    /// this code calls.
-    /// </summary>
-    public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>, IFormattable
+    /// <summary>A calendar date without a time.</summary>
+    public readonly struct DateOnly : IEquatable<DateOnly>, IFormattable
     {
         private readonly DateTime _date;
 
@@ -30,8 +27,6 @@ namespace System
 
         public override string ToString() => ToString("d", CultureInfo.CurrentCulture);
 
-        public int CompareTo(DateOnly other) => _date.CompareTo(other._date);
-
         public bool Equals(DateOnly other) => _date == other._date;
 
         public override bool Equals(object? obj) => obj is DateOnly other && Equals(other);
@@ -45,15 +40,11 @@ namespace System
         public static bool operator <(DateOnly a, DateOnly b) => a._date < b._date;
 
         public static bool operator >(DateOnly a, DateOnly b) => a._date > b._date;
-
-        public static bool operator <=(DateOnly a, DateOnly b) => a._date <= b._date;
-
-        public static bool operator >=(DateOnly a, DateOnly b) => a._date >= b._date;
     }
 
     public static class StringReplacePolyfill
     {
-        /// <summary>string.Replace(string, string, StringComparison), which netstandard2.0 lacks.</summary>
+        /// <summary>Replaces every occurrence of <paramref name="oldValue"/>, compared as <paramref name="comparisonType"/> says.</summary>
         public static string Replace(this string text, string oldValue, string? newValue, StringComparison comparisonType)
         {
             var result = new Text.StringBuilder();
@@ -75,8 +66,8 @@ namespace System.IO
         extension(Path)
         {
             /// <summary>
-            /// Path.IsPathFullyQualified, which netstandard2.0 lacks: a drive letter with a
-            /// separator, or a UNC path; on a system whose separator is '/', a path rooted there.
+            /// Whether the path is fixed to a drive or a share: a drive letter with a separator, or a
+            /// UNC path; on a system whose separator is '/', a path rooted there.
             /// </summary>
             public static bool IsPathFullyQualified(string path) =>
                 (path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && path[2] is '\\' or '/')

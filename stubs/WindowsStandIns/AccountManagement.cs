@@ -1,26 +1,20 @@
 // Stand-in for System.DirectoryServices.AccountManagement off Windows: this machine has no Windows
 // account database, so a machine PrincipalContext cannot be opened. The types exist so that the
 // code that names them runs and reports that.
-namespace System.DirectoryServices.AccountManagement;
-
 using System.Collections;
 using System.Security.Principal;
+
+namespace System.DirectoryServices.AccountManagement;
 
 public enum ContextType
 {
     Machine = 0,
-    Domain = 1,
-    ApplicationDirectory = 2,
 }
 
 public enum IdentityType
 {
     SamAccountName = 0,
-    Name = 1,
-    UserPrincipalName = 2,
-    DistinguishedName = 3,
     Sid = 4,
-    Guid = 5,
 }
 
 public abstract class PrincipalException : SystemException

@@ -1,16 +1,15 @@
 // Stand-in for System.Diagnostics.Eventing.Reader off Windows: a log's events are the rows of
 // events/<log name, '/' as '_'>.txt in the stand-ins' state folder (local time yyyy-MM-dd HH:mm:ss,
 // event id, then the event's properties). The query's EventID list and timediff window are applied.
-namespace System.Diagnostics.Eventing.Reader;
-
 using System.Globalization;
 using System.Text.RegularExpressions;
 using WindowsStandIns;
 
+namespace System.Diagnostics.Eventing.Reader;
+
 public enum PathType
 {
     LogName = 1,
-    FilePath = 2,
 }
 
 public class EventLogException : Exception

@@ -1,9 +1,9 @@
 // Stand-in for System.ServiceProcess.ServiceController off Windows: the services are the rows of
 // services.txt in the stand-ins' state folder (name, display name, state, start type), which
 // stubs/seed writes for the default machine.
-namespace System.ServiceProcess;
-
 using WindowsStandIns;
+
+namespace System.ServiceProcess;
 
 public enum ServiceControllerStatus
 {
@@ -37,8 +37,6 @@ public class ServiceController : IDisposable
     private readonly string _name;
 
     public ServiceController(string name) => _name = name;
-
-    public string ServiceName => _name;
 
     public string DisplayName => Row()[1];
 

@@ -136,16 +136,16 @@ public class MainWindowTests
     public void Connect_starts_mstsc_removes_a_conflicting_saved_login_and_shows_the_session()
     {
         Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\nusername:s:shop1\r\n");
-        Machine.Run("cmdkey.exe", "/generic:TERMSRV/127.0.0.1", "/user:PC\\owner", "/pass:x");
+        Machine.Write("savedlogins.txt", "TERMSRV/127.0.0.1\tPC\\owner");
         Run(d =>
         {
             var form = d.Own(new MainForm());
             Assert.Contains("Note: this PC has a saved login for 'PC\\owner'", Details(form));
             Click(form, "Connect");
-            Assert.Equal("Started Remote Desktop for 'Shop'. Removed the saved login because it was for 'PC\\owner', not 'shop1': Windows will ask for the user name and password.", Status(form));
             d.WaitFor(() => Details(form).Contains("Session:  Open (started from NortaLor Remote)"), "the session to show as open");
             d.WaitFor(() => Machine.Read("mstsc.log").Contains("connecting to 127.0.0.1 with " + Store.PathFor("Shop")), "mstsc");
-            Machine.Run("pkill", "-f", "mstsc.exe");
+            Assert.Equal("Started Remote Desktop for 'Shop'. Removed the saved login because it was for 'PC\\owner', not 'shop1': Windows will ask for the user name and password.", Status(form));
+            Field<Dictionary<string, System.Diagnostics.Process>>(Field<object>(form, "_sessions"), "_running")["Shop"].Kill();
             d.WaitFor(() => Details(form).Contains("Session:  Not connected"), "the session to close");
         });
         Assert.Equal("", Machine.Read("savedlogins.txt").Trim());
@@ -155,11 +155,13 @@ public class MainWindowTests
     public void Forget_saved_login_deletes_it_when_confirmed()
     {
         Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\n");
-        Machine.Run("cmdkey.exe", "/generic:TERMSRV/127.0.0.1", "/user:shop1", "/pass:x");
+        Machine.Write("savedlogins.txt", "TERMSRV/127.0.0.1\tshop1");
         Run(d =>
         {
             var form = d.Own(new MainForm());
             Assert.Contains("Logs in as:  shop1 (logs in AUTOMATICALLY with the saved login on this PC)", Details(form));
+            var forget = Field<Button>(form, "_forgetLogin");
+            Assert.True(forget.Visible && forget.Bottom <= forget.Parent!.ClientSize.Height, "the button lies inside its row at the default size");
             Click(form, "Forget saved login");
             Assert.Equal("Saved login for 127.0.0.1 deleted.", Status(form));
             Assert.Contains("Logs in as:  (Windows will ask)", Details(form));

@@ -72,7 +72,8 @@ public class PrinterWindowTests
         Run(d =>
         {
             var form = Open(d);
-            Assert.False(Field<Button>(form, "_enable").Enabled && Store.Load("Shop").PrinterRedirectionSetting is not null);
+            Assert.Contains("Not set - Windows default is enabled", Grid(form));
+            Assert.True(Field<Button>(form, "_enable").Enabled && Field<Button>(form, "_disable").Enabled);
             Click(form, "Disable printer redirection");
             Assert.Null(Store.Load("Shop").PrinterRedirectionSetting);
             Click(form, "Disable printer redirection");

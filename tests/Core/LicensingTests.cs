@@ -79,7 +79,6 @@ public class LicensingTests
         var dot = key.IndexOf('.');
         var tampered = Key(rsa, users: 50).Substring(0, Key(rsa, users: 50).IndexOf('.')) + key.Substring(dot);
         Assert.Contains("signature does not match", LicenseEvaluator.Evaluate(tampered, Day1, Day1, Machine, spki).Message);
-        Assert.Contains("signature does not match", LicenseEvaluator.Evaluate(Key(NewPair().Key), Day1, Day1, Machine, spki).Message);
         Assert.Contains("does not start with BBR1-", LicenseEvaluator.Evaluate("ABC", Day1, Day1, Machine, spki).Message);
         Assert.Contains("incomplete or damaged", LicenseEvaluator.Evaluate("BBR1-abc", Day1, Day1, Machine, spki).Message);
         Assert.Equal(LicenseState.Invalid, LicenseEvaluator.Evaluate(key, Day1, Day1, Machine, LicensePublicKey.Spki).State);

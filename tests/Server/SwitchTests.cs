@@ -65,12 +65,19 @@ public class SwitchTests
         Assert.Contains($"started {program} in {Machine.Scratch} (process ", Log);
 
         // Linux keeps only the low 8 bits of an exit code.
-        File.Delete(Path.Combine(Machine.Scratch, "pid.txt"));
-        var exit = Machine.Server("--launch", program, "--report-pid");
         var pid = Path.Combine(Machine.Scratch, "pid.txt");
-        SpinWait.SpinUntil(() => File.Exists(pid) && File.ReadAllText(pid).Length > 0, 10000);
-        Assert.Equal(int.Parse(File.ReadAllText(pid).Trim()) & 0xFF, exit);
-        Machine.Run("pkill", "-f", program);
+        string StartedId()
+        {
+            SpinWait.SpinUntil(() => File.Exists(pid) && File.ReadAllText(pid).Length > 0, 10000);
+            var id = File.ReadAllText(pid).Trim();
+            File.Delete(pid);
+            return id;
+        }
+        var first = StartedId();
+        var exit = Machine.Server("--launch", program, "--report-pid");
+        var second = StartedId();
+        Assert.Equal(int.Parse(second) & 0xFF, exit);
+        Machine.Run("kill", first, second);
     }
 
     [Fact]
@@ -79,6 +86,7 @@ public class SwitchTests
         StartTrial();
         var program = Machine.Program("tally.exe", "true");
         var folder = "/tsclient/C/NortaLor Remote Files";
+        var created = new[] { "/tsclient", "/tsclient/C", folder }.FirstOrDefault(f => !Directory.Exists(f));
         Directory.CreateDirectory(folder);
         try
         {
@@ -101,7 +109,7 @@ public class SwitchTests
         }
         finally
         {
-            Directory.Delete("/tsclient", true);
+            if (created is not null) Directory.Delete(created, true);
         }
     }
 

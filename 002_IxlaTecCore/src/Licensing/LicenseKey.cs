@@ -91,7 +91,7 @@ public static class LicenseKey
         return Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '='));
     }
 
-    /// <summary>netstandard2.0 has no ImportSubjectPublicKeyInfo: the RSA key is read from the DER.</summary>
+    /// <summary>Reads the RSA key out of the DER of a SubjectPublicKeyInfo.</summary>
     private static RSA RsaFromSpki(byte[] spki)
     {
         var info = new AsnReader(spki, AsnEncodingRules.DER).ReadSequence();

@@ -85,7 +85,7 @@ public sealed class TailscaleProbe : ITailscaleProbe
         var cli = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Tailscale", "tailscale.exe");
         try
         {
-            using var process = Process.Start(new ProcessStartInfo(File.Exists(cli) ? cli : "tailscale", "status --json")
+            using var process = Process.Start(new ProcessStartInfo(cli, "status --json")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

@@ -374,7 +374,7 @@ public sealed partial class RemoteAppPublisher
         var drives = new[] {
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-            // An unknown system folder (empty under Mono) has no root; GetPathRoot would throw for it here.
+            // An unknown (empty) system folder has no root; GetPathRoot would throw for it here.
             (Environment.SystemDirectory.Length > 0 ? Path.GetPathRoot(Environment.SystemDirectory) : null) ?? @"C:\",
         }.Where(r => !string.IsNullOrEmpty(r)).Distinct(StringComparer.OrdinalIgnoreCase);
 

@@ -1,6 +1,6 @@
 namespace IxlaTec;
 
-/// <summary>What the .NET Windows Forms template generates; written here for .NET Framework.</summary>
+/// <summary>Sets up Windows Forms before the first window opens: visual styles, and GDI+ text by default.</summary>
 internal static class ApplicationConfiguration
 {
     public static void Initialize()

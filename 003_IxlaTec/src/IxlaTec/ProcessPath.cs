@@ -6,7 +6,7 @@ internal static class ProcessPathPolyfill
 {
     extension(Environment)
     {
-        /// <summary>This program's own .exe, as Environment.ProcessPath gives it on Windows (also under Mono).</summary>
+        /// <summary>This program's own .exe: the file of the entry assembly.</summary>
         public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
     }
 }
