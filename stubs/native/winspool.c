@@ -1,15 +1,11 @@
 /* Stand-in for winspool.drv off Windows: EnumPrintersW (level 2) and GetDefaultPrinterW over
-   printers.txt (name, driver, port, attributes, status, queued jobs, default 0/1). While the
-   Print Spooler is not running, EnumPrintersW fails with 1722 as Windows does. */
+   printers.txt (name, driver, port, attributes, status, queued jobs, default 0/1, security
+   descriptor), which stubs/seed writes for the default machine. While the Print Spooler is not
+   running, EnumPrintersW fails with 1722 as Windows does. */
 #include "standins.h"
 
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define RPC_S_SERVER_UNAVAILABLE 1722
-
-static const char *DefaultPrinters =
-    "HP LaserJet Pro M404\tHP LaserJet Pro M404-M405 PCL-6 (V4)\tUSB001\t0\t0\t0\t1\n"
-    "TVS RP 3160 Gold\tTVS RP 3160 Gold\tUSB002\t0\t0\t0\t0\n"
-    "Microsoft Print to PDF\tMicrosoft Print To PDF\tPORTPROMPT:\t0\t0\t0\t0\n";
 
 typedef struct {
     uint16_t *pServerName, *pPrinterName, *pShareName, *pPortName, *pDriverName, *pComment, *pLocation;
@@ -26,7 +22,7 @@ int EnumPrintersW(uint32_t flags, const uint16_t *name, uint32_t level, unsigned
     *needed = 0;
     *returned = 0;
     if (!service_running("Spooler")) { errno = RPC_S_SERVER_UNAVAILABLE; return 0; }
-    int n = read_rows("printers.txt", DefaultPrinters, rows);
+    int n = read_rows("printers.txt", NULL, rows);
     uint32_t total = (uint32_t)(n * sizeof(PRINTER_INFO_2W));
     for (int i = 0; i < n; i++)
         total += (uint32_t)((to_utf16(rows[i].cols[0], NULL) + to_utf16(rows[i].cols[1], NULL) + to_utf16(rows[i].cols[2], NULL)) * 2);
@@ -53,7 +49,7 @@ int EnumPrintersW(uint32_t flags, const uint16_t *name, uint32_t level, unsigned
 int GetDefaultPrinterW(uint16_t *buffer, uint32_t *size)
 {
     row_t rows[MAX_ROWS];
-    int n = read_rows("printers.txt", DefaultPrinters, rows);
+    int n = read_rows("printers.txt", NULL, rows);
     for (int i = 0; i < n; i++) {
         if (strcmp(rows[i].cols[6], "1") != 0) continue;
         uint32_t length = (uint32_t)to_utf16(rows[i].cols[0], NULL);

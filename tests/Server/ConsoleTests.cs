@@ -135,25 +135,48 @@ public class ConsoleTests
     }
 
     [Fact]
-    public void Multi_user_checklist_follows_the_status_read()
+    public void Multi_user_tab_installs_the_roles_restarts_and_sets_licensing_from_the_status_read()
     {
+        string? refused = null;
         Run(d =>
         {
             var form = Open(d);
             var page = Tab(form, "Multi-user (RDS)");
-            d.WaitFor(() => Field<ListView>(form, "_rdsSteps").Items.Count > 0, "the RDS status");
-            Assert.Equal(new[] { "✖ Blocked|Windows Server" }, Field<ListView>(form, "_rdsSteps").Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.SubItems[1].Text));
+            var list = Field<ListView>(form, "_rdsSteps");
+            ListViewItem? Row(string title) => list.Items.Cast<ListViewItem>().SingleOrDefault(i => i.SubItems[1].Text == title);
+            string Step(string title) => Row(title)?.Text ?? "";
+            d.WaitFor(() => Step("Windows Server") == "✖ Blocked", "the client edition to be refused");
 
             using (var version = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                 version.SetValue("ProductName", "Windows Server 2022 Standard");
             Click(page, "Refresh");
-            d.WaitFor(() => Items(Field<ListView>(form, "_rdsSteps"), 1).Contains("Read server status"), "the status read");
-            var steps = Field<ListView>(form, "_rdsSteps").Items.Cast<ListViewItem>().ToList();
-            Assert.Equal(new[] { "✔ Done", "✖ Blocked" }, steps.Select(s => s.Text));
-            Assert.StartsWith("Could not read Remote Desktop Services status: ", steps[1].SubItems[2].Text);
-            Assert.StartsWith("Read server status: Could not read", Field<TextBox>(form, "_rdsDetail").Text);
-            Assert.All(Field<Dictionary<StepAction, Button>>(form, "_rdsButtons").Values, b => Assert.False(b.Enabled));
-        });
+            d.WaitFor(() => Step("Install Remote Desktop roles") == "➜ To do", "the roles to be missing");
+            Assert.Equal("✔ Done", Step("Restart"));
+            Click(page, "Install roles...");
+            d.WaitFor(() => Step("Restart") == "➜ To do", "the restart the roles need");
+            Assert.Equal("✔ Done", Step("Install Remote Desktop roles"));
+            Click(page, "Restart server...");
+            d.WaitFor(() => Step("Set licensing mode and licence server") == "➜ To do", "the restart to be done");
+            Click(page, "Set licensing...");
+            d.WaitFor(() => Step("Set licensing mode and licence server") == "✔ Done", "the licensing to be set");
+            Assert.Equal("Mode: Per User; licence server: BILLING-SERVER.", Row("Set licensing mode and licence server")!.SubItems[2].Text);
+            Assert.Equal("120 day(s) left. After that, users cannot log in until CALs are installed.", Row("Grace period")!.SubItems[2].Text);
+            Click(page, "Open RD Licensing Manager");
+            Click(page, "Open Licensing Diagnoser");
+            d.WaitFor(() => Machine.Read("opened.txt").Contains("licmgr.exe") && Machine.Read("opened.txt").Contains("lsdiag.msc"), "both licensing tools");
+            Assert.StartsWith("Remote Desktop Session Host and Licensing are installed. Restart the server", d.Shown[1]);
+            Assert.StartsWith("The server restarts in 60 seconds.", d.Shown[3]);
+            Assert.Equal("Licensing mode set to Per User with licence server BILLING-SERVER.", d.Shown[5]);
+        }, Press(DialogResult.Yes), Press(DialogResult.OK), Press(DialogResult.Yes), Press(DialogResult.OK), dialog =>
+        {
+            All<ComboBox>(dialog).Single().SelectedItem = "Per User";
+            Fill("billing server")(dialog);
+            refused = All<Label>(dialog).Last().Text;
+            Fill("BILLING-SERVER")(dialog);
+        }, Press(DialogResult.OK));
+        Assert.Equal("Enter a computer name, e.g. BILLING-SERVER.", refused);
+        Assert.Contains("restart in 60 s: NortaLor Remote: restarting to finish Remote Desktop Services setup.", Machine.Read("shutdown.log"));
+        Assert.Contains("Set RDS licensing: Per User, licence server BILLING-SERVER\tOK", Audited());
     }
 
     [Fact]
@@ -212,6 +235,9 @@ public class ConsoleTests
             $"{now}\t1111\tTVS RP 3160 Gold\tBill", $"{now}\t1111\tTVS RP 3160 Gold\tbill", $"{now}\t1111\tMicrosoft Print To PDF\tMicrosoft Print to PDF");
         Machine.Write("services.txt", "Spooler\tPrint Spooler\tStopped\tDisabled", "UmRdpService\tRemote Desktop Services UserMode Port Redirector\tStopped\tDisabled");
         Registry.SetValue(PrinterRedirectionPolicy.PolicyKey, "fDisableCpm", 1, RegistryValueKind.DWord);
+        File.AppendAllText(Path.Combine(Machine.State, "printers.txt"), "HP (redirected 2)\tRemote Desktop Easy Print\tTS001\t0\t0\t0\t0\tD:(A;;SWRC;;;WD)\n");
+        var printers = Machine.Read("printers.txt");
+        string blocked = "", allowed = "", blockedFile = "";
         Run(d =>
         {
             var form = Open(d);
@@ -229,17 +255,30 @@ public class ConsoleTests
             Click(page, "Start Print Spooler");
             Click(page, "Start Port Redirector");
             Click(page, "Block remote users from this PC's printers...");
-            Assert.DoesNotContain("[Problem] Print Spooler is not running", Field<TextBox>(form, "_printing").Text);
+            blocked = Field<TextBox>(form, "_printing").Text;
+            blockedFile = Machine.Read("printers.txt");
+            Click(page, "Allow remote users again...");
+            allowed = Field<TextBox>(form, "_printing").Text;
+            Assert.DoesNotContain("[Problem] Print Spooler is not running", allowed);
             Assert.StartsWith("Group Policy 'Do not allow client printer redirection' is Enabled", d.Shown[1]);
             Assert.Equal(new[]
             {
                 "Client printer redirection is allowed on the RDP-Tcp listener. Users must reconnect for it to take effect.",
                 "Spooler is set to Automatic and started.",
                 "UmRdpService is set to Manual and started.",
-                "No printers installed on this computer were found.",
-            }, new[] { d.Shown[3], d.Shown[5], d.Shown[7], d.Shown[8] });
+                "HP LaserJet Pro M404: blocked for remote users\nTVS RP 3160 Gold: blocked for remote users\nMicrosoft Print to PDF: blocked for remote users",
+                "HP LaserJet Pro M404: allowed for remote users\nTVS RP 3160 Gold: allowed for remote users\nMicrosoft Print to PDF: allowed for remote users",
+            }, new[] { d.Shown[3], d.Shown[5], d.Shown[7], d.Shown[9].Split(new[] { "\n\n" }, StringSplitOptions.None)[0], d.Shown[11].Split(new[] { "\n\n" }, StringSplitOptions.None)[0] });
+            Assert.DoesNotContain("redirected 2", d.Shown[8]);
         }, Press(DialogResult.Yes), Press(DialogResult.OK), Press(DialogResult.Yes), Press(DialogResult.OK), Press(DialogResult.Yes), Press(DialogResult.OK),
-           Press(DialogResult.Yes), Press(DialogResult.OK), Press(DialogResult.OK));
+           Press(DialogResult.Yes), Press(DialogResult.OK), Press(DialogResult.Yes), Press(DialogResult.OK), Press(DialogResult.Yes), Press(DialogResult.OK));
+        Assert.Contains("  🔒 blocked for remote users | TVS RP 3160 Gold (TVS RP 3160 Gold)", blocked);
+        Assert.DoesNotContain("remote users can print", blocked);
+        Assert.Contains("     remote users can print  | TVS RP 3160 Gold (TVS RP 3160 Gold)", allowed);
+        Assert.DoesNotContain("redirected 2", allowed);
+        Assert.Equal(3, blockedFile.Split('\n').Count(l => l.Contains("D:(D;;SW;;;S-1-5-32-555)(A;;LCSWSDRCWDWO;;;BA)")));
+        Assert.Contains("TS001\t0\t0\t0\t0\tD:(A;;SWRC;;;WD)", blockedFile);
+        Assert.Equal(printers, Machine.Read("printers.txt"));
         Assert.Equal(0, Registry.GetValue(PrinterRedirectionPolicy.ListenerKey, "fDisableCpm"));
         Assert.Equal("Spooler\tPrint Spooler\tRunning\tAutomatic\nUmRdpService\tRemote Desktop Services UserMode Port Redirector\tRunning\tManual\n", Machine.Read("services.txt"));
         Assert.Contains("Allow client printer redirection (RDP-Tcp fDisableCpm=0)\tFAILED: Group Policy", Audited());

@@ -1197,11 +1197,10 @@ internal sealed class ServerConsoleForm : Form
         if (next is not null)
             next.Selected = true;
 
-        // Buttons stay disabled while a step is blocked; otherwise each is enabled only if
-        // its action still has work for it to do.
-        var blocked = steps.Any(s => s.State == StepState.Blocked);
+        // Each button is enabled only if its action still has work for it to do; a blocked step
+        // offers no action, and the steps that wait for the roles do not hold back installing them.
         foreach (var (action, button) in _rdsButtons)
-            button.Enabled = !blocked && (action == StepAction.OpenLicensingManager
+            button.Enabled = (action == StepAction.OpenLicensingManager
                 ? steps.Any(s => s.Action == StepAction.OpenLicensingManager)
                 : steps.Any(s => s.Action == action));
     }
