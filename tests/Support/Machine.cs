@@ -80,8 +80,13 @@ internal static class Machine
     }
 
     /// <summary>The X windows with a title that matches <paramref name="title"/> (xdotool's pattern).</summary>
-    public static string[] Windows(string title) =>
-        Run("xdotool", "search", "--name", title).Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+    public static string[] Windows(string title)
+    {
+        // The tests' own UI thread holds the display open first: Xvfb resets when its last client
+        // leaves, and a program that starts then cannot open the display.
+        Desktop.Run(_ => { });
+        return Run("xdotool", "search", "--name", title).Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+    }
 
     /// <summary>Waits for a window that was not there before, in another process, and gives its id.</summary>
     public static string NewWindow(string title, string[] before)
