@@ -255,11 +255,12 @@ internal sealed class MainForm : Form
                 ? "logs in AUTOMATICALLY with the saved login on this PC"
                 : "Windows asks for the password";
 
-        // The check is EndsWith so a saved login with a domain or computer prefix still counts as
-        // the same user, e.g. a saved "PC\shop1" matches "shop1".
+        // A saved login with a domain or computer prefix still counts as the same user, e.g. a
+        // saved "PC\shop1" matches "shop1", but "PC\xshop1" does not.
         string note = savedUser is not null
                       && file.UserName is not null
-                      && !savedUser.EndsWith(file.UserName, StringComparison.OrdinalIgnoreCase)
+                      && !savedUser.Equals(file.UserName, StringComparison.OrdinalIgnoreCase)
+                      && !savedUser.EndsWith("\\" + file.UserName, StringComparison.OrdinalIgnoreCase)
             ? "\nNote: this PC has a saved login for '" + savedUser + "'. Click 'Forget saved login' to stop using it.\n"
             : "";
 
@@ -387,13 +388,22 @@ internal sealed class MainForm : Form
         dialog.ApplyLoginSettings(file);
         dialog.ApplyShareSettings(file);
 
+        // Names are compared after SafeName and case-insensitively; otherwise renaming only the
+        // letter case, or to a name that maps to the same file, would delete the file just saved.
+        // A rename onto another connection asks first, as New does.
+        var renamed = !string.Equals(ConnectionStore.SafeName(dialog.ConnectionName), ConnectionStore.SafeName(original), StringComparison.OrdinalIgnoreCase);
+        if (renamed && _store.Exists(dialog.ConnectionName)
+            && MessageBox.Show(this, "A connection named '" + dialog.ConnectionName + "' already exists. Replace it?",
+                Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+        {
+            return;
+        }
+
         // The new name is saved before the old one is deleted, so a failed save never loses the
         // connection.
         _store.Save(dialog.ConnectionName, file);
 
-        // Names are compared after SafeName and case-insensitively; otherwise renaming only the
-        // letter case, or to a name that maps to the same file, would delete the file just saved.
-        if (!string.Equals(ConnectionStore.SafeName(dialog.ConnectionName), ConnectionStore.SafeName(original), StringComparison.OrdinalIgnoreCase))
+        if (renamed)
         {
             _store.Delete(original);
         }

@@ -199,11 +199,12 @@ internal sealed class PrinterRedirectionForm : Form
         _openRdp.Enabled = _snapshot.Rdp is not null;
 
         _statusGrid.SuspendLayout();
-        // The grid is rebuilt from scratch on every render. Clearing controls and row styles here
-        // pairs with RowCount++ in AddRow, which keeps adding rows after the old ones. Render adds
-        // eleven rows each time.
+        // The grid is rebuilt from scratch on every render. Clearing controls, row styles and the
+        // row count here pairs with RowCount++ in AddRow, which adds each row after the last one.
+        // Render adds eleven rows each time.
         _statusGrid.Controls.Clear();
         _statusGrid.RowStyles.Clear();
+        _statusGrid.RowCount = 0;
 
         // NortaLor setting: Enabled / Disabled / Not set.
         var setting = _snapshot.Rdp?.PrinterRedirectionSetting;
@@ -490,7 +491,15 @@ internal sealed class PrinterRedirectionForm : Form
             {
                 return;
             }
-            json = File.ReadAllText(dialog.FileName);
+            try
+            {
+                json = File.ReadAllText(dialog.FileName);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                MessageBox.Show(this, "Could not read the file: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
         }
         else
         {
@@ -530,7 +539,15 @@ internal sealed class PrinterRedirectionForm : Form
         {
             return;
         }
-        File.WriteAllText(dialog.FileName, ReportWriter.Build(_snapshot, _currentFindings));
+        try
+        {
+            File.WriteAllText(dialog.FileName, ReportWriter.Build(_snapshot, _currentFindings));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, "Could not save the report: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
         _busy.Text = "Report saved to " + dialog.FileName;
     }
 }

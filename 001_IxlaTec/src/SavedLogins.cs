@@ -10,13 +10,14 @@ internal static class SavedLoginPolicy
     /// <summary>
     /// The end of "Removed the saved login because ...", or null when the saved login may stay:
     /// the file asks for the password every time, or names another user than the saved one
-    /// (the same EndsWith rule as the details pane).
+    /// (the same rule as the details pane: the same name, or it after a domain or computer prefix).
     /// </summary>
     public static string? ReasonToForget(RdpFile file, string? savedUser)
     {
         if (savedUser is null) return null;
         if (file.AlwaysAskPassword) return "this connection asks for the password every time";
-        return file.UserName is { } user && !savedUser.EndsWith(user, StringComparison.OrdinalIgnoreCase)
+        return file.UserName is { } user && !savedUser.Equals(user, StringComparison.OrdinalIgnoreCase)
+               && !savedUser.EndsWith("\\" + user, StringComparison.OrdinalIgnoreCase)
             ? $"it was for '{savedUser}', not '{user}'"
             : null;
     }

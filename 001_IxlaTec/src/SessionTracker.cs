@@ -25,7 +25,11 @@ internal sealed class SessionTracker
         {
             lock (_running)
             {
-                _running.Remove(name);
+                // Only this process's own entry goes: a newer one tracked under the name stays.
+                if (_running.TryGetValue(name, out var current) && current == process)
+                {
+                    _running.Remove(name);
+                }
             }
 
             // Raised outside the lock and on the thread that reports the exit, so handlers must

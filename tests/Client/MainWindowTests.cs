@@ -78,24 +78,31 @@ public class MainWindowTests
     }
 
     [Fact]
-    public void Edit_renames_after_saving_the_new_file()
+    public void Edit_renames_after_saving_the_new_file_and_asks_before_replacing_another()
     {
         Machine.SaveConnection("Shop", "full address:s:127.0.0.1\r\nusername:s:shop1\r\nsession bpp:i:32\r\n");
+        Machine.SaveConnection("Till", "full address:s:localhost:3390\r\n");
+        Action<Form> Rename(string name) => dialog =>
+        {
+            Assert.Equal("Shop", Field<TextBox>(dialog, "_name").Text);
+            Field<TextBox>(dialog, "_name").Text = name;
+            Field<TextBox>(dialog, "_address").Text = "localhost";
+            Click(dialog, "Save");
+        };
         Run(d =>
         {
             var form = d.Own(new MainForm());
+            Select(form, "Shop");
             Click(form, "Edit...");
-            Assert.Equal(new[] { "Counter" }, Field<ListBox>(form, "_list").Items.Cast<string>());
-        }, dialog =>
-        {
-            Assert.Equal("Shop", Field<TextBox>(dialog, "_name").Text);
-            Field<TextBox>(dialog, "_name").Text = "Counter";
-            Field<TextBox>(dialog, "_address").Text = "localhost";
-            Click(dialog, "Save");
-        });
+            Assert.Equal(new[] { "Shop", "Till" }, Field<ListBox>(form, "_list").Items.Cast<string>());
+            Click(form, "Edit...");
+            Assert.Equal(new[] { "Counter", "Till" }, Field<ListBox>(form, "_list").Items.Cast<string>());
+            Assert.Equal("A connection named 'Till' already exists. Replace it?", d.Shown[1]);
+        }, Rename("Till"), Press(DialogResult.No), Rename("Counter"));
         var file = Store.Load("Counter");
         Assert.Equal(("localhost", "32"), (file.GetString("full address"), file.GetString("session bpp")));
         Assert.False(Store.Exists("Shop"));
+        Assert.Equal("localhost:3390", Store.Load("Till").GetString("full address"));
     }
 
     [Fact]
