@@ -63,6 +63,8 @@ public class ServerRulesTests
         Assert.True(publisher.OnlyPublishedAppsAllowed);
 
         publisher.PublishMenu(launcher);
+        Assert.Equal(new object?[] { 0, 1 }, new[] { key, RemoteAppPublisher.ApplicationsKey + @"\" + RemoteAppPublisher.MenuAlias }
+            .Select(k => registry.GetValue(k, "ShowInTSWA")));
         Assert.Equal(0, publisher.LaunchersNeedingRetarget(launcher));
         Assert.Equal(2, publisher.LaunchersNeedingRetarget(program));
         Assert.Equal(new[] { "Tally", RemoteAppPublisher.MenuAlias }.OrderBy(a => a), publisher.RetargetLaunchers(program).OrderBy(a => a));

@@ -165,17 +165,21 @@ public sealed class LocalUserManager : ILocalUserManager
         var sids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // A missing group gives an empty set, so no account shows that membership.
         if (group == null) return sids;
-        try
+        using var members = group.GetMembers().GetEnumerator();
+        while (true)
         {
-            foreach (var p in group.GetMembers())
+            try
             {
-                using (p)
+                // Each MoveNext steps past one member, also when resolving that member throws.
+                if (!members.MoveNext()) break;
+                using (var p = members.Current)
                     if (p.Sid != null) sids.Add(p.Sid.Value);
             }
-        }
-        catch (PrincipalOperationException)
-        {
-            // A foreign-SID member we cannot translate right now is not fatal for the list.
+            catch (PrincipalOperationException)
+            {
+                // A foreign-SID member we cannot translate right now is skipped; the members after
+                // it still count.
+            }
         }
         return sids;
     }

@@ -116,8 +116,9 @@ public sealed partial class RemoteAppPublisher
         // "Sample application for RDS" and uses the server's default icon.
         _registry.SetValue(key, "IconPath", launcherPath, RegistryValueKind.String);
         _registry.SetValue(key, "IconIndex", 0, RegistryValueKind.DWord);
-        // Zero keeps the menu entry off the TS WebAccess tiles list.
-        _registry.SetValue(key, "ShowInTSWA", 0, RegistryValueKind.DWord);
+        // One puts the menu entry on the TS WebAccess tiles list: the published programs are
+        // hidden there, so this is the entry remote users reach them through.
+        _registry.SetValue(key, "ShowInTSWA", 1, RegistryValueKind.DWord);
         // Required forces every start of this alias to use exactly the menu switch, whatever the
         // client asks for.
         _registry.SetValue(key, "CommandLineSetting", (int)CommandLineSetting.Required, RegistryValueKind.DWord);
