@@ -121,7 +121,8 @@ sealed class AppMenuForm : Form
                     using Icon handle = icon;
                     // Draws the associated icon at 48 by 48 so every button has the same image
                     // size whatever the source icon holds.
-                    button.Image = new Bitmap(icon.ToBitmap(), new Size(48, 48));
+                    using Bitmap source = icon.ToBitmap();
+                    button.Image = new Bitmap(source, new Size(48, 48));
                 }
             }
         }

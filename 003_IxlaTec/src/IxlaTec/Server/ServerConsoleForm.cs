@@ -766,10 +766,18 @@ internal sealed class ServerConsoleForm : Form
         };
         if (save.ShowDialog(this) != DialogResult.OK)
             return;
-        // An unknown edition is treated as a client edition.
-        RemoteAppPublisher.CreateConnectionFile(host, app, hostIsClientEdition: _info?.IsClientEdition ?? true).Save(save.FileName);
-        // Export bypasses Act, so it is audited here. An exception from Save is not caught by this
-        // method.
+        // Export bypasses Act, so it is audited here, a failed save as well.
+        try
+        {
+            // An unknown edition is treated as a client edition.
+            RemoteAppPublisher.CreateConnectionFile(host, app, hostIsClientEdition: _info?.IsClientEdition ?? true).Save(save.FileName);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _audit.Write($"Export RemoteApp connection file for {app.Alias} ({host})", "FAILED: " + ex.Message);
+            MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
         _audit.Write($"Export RemoteApp connection file for {app.Alias} ({host})", "OK");
         _status.Text = "Saved " + save.FileName;
     }
@@ -1152,10 +1160,16 @@ internal sealed class ServerConsoleForm : Form
             // controls below can be updated.
             _rdsStatus = await Task.Run(() => _rds.ReadStatus());
         }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException
+            or InvalidOperationException or FormatException)
+        {
+            // A read that throws (registry or status output) is shown here, and the list is left
+            // as it was; Refresh reads again.
+            _rdsBusy.Text = "Could not read Remote Desktop Services status: " + ex.Message;
+            return;
+        }
         finally
         {
-            // If the read throws, the exception reaches the awaiting caller and the list is left
-            // as it was.
             UseWaitCursor = false;
         }
         _rdsBusy.Text = $"Checked at {DateTime.Now:HH:mm:ss}.";
