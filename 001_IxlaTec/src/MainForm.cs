@@ -255,12 +255,9 @@ internal sealed class MainForm : Form
                 ? "logs in AUTOMATICALLY with the saved login on this PC"
                 : "Windows asks for the password";
 
-        // A saved login with a domain or computer prefix still counts as the same user, e.g. a
-        // saved "PC\shop1" matches "shop1", but "PC\xshop1" does not.
         string note = savedUser is not null
                       && file.UserName is not null
-                      && !savedUser.Equals(file.UserName, StringComparison.OrdinalIgnoreCase)
-                      && !savedUser.EndsWith("\\" + file.UserName, StringComparison.OrdinalIgnoreCase)
+                      && !SavedLoginPolicy.SameUser(savedUser, file.UserName)
             ? "\nNote: this PC has a saved login for '" + savedUser + "'. Click 'Forget saved login' to stop using it.\n"
             : "";
 
@@ -331,9 +328,7 @@ internal sealed class MainForm : Form
 
         // Existence is checked by the name as typed; on Yes the save below overwrites the existing
         // file.
-        if (_store.Exists(dialog.ConnectionName)
-            && MessageBox.Show(this, "A connection named '" + dialog.ConnectionName + "' already exists. Replace it?",
-                Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+        if (!MayReplace(dialog.ConnectionName))
         {
             return;
         }
@@ -392,9 +387,7 @@ internal sealed class MainForm : Form
         // letter case, or to a name that maps to the same file, would delete the file just saved.
         // A rename onto another connection asks first, as New does.
         var renamed = !string.Equals(ConnectionStore.SafeName(dialog.ConnectionName), ConnectionStore.SafeName(original), StringComparison.OrdinalIgnoreCase);
-        if (renamed && _store.Exists(dialog.ConnectionName)
-            && MessageBox.Show(this, "A connection named '" + dialog.ConnectionName + "' already exists. Replace it?",
-                Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+        if (renamed && !MayReplace(dialog.ConnectionName))
         {
             return;
         }
@@ -410,6 +403,12 @@ internal sealed class MainForm : Form
 
         LoadList(dialog.ConnectionName);
     }
+
+    /// <summary>True when no connection is called <paramref name="name"/>, or the user agrees to replace it.</summary>
+    private bool MayReplace(string name) =>
+        !_store.Exists(name)
+        || MessageBox.Show(this, "A connection named '" + name + "' already exists. Replace it?",
+            Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
 
     private void ImportConnection()
     {

@@ -10,17 +10,24 @@ internal static class SavedLoginPolicy
     /// <summary>
     /// The end of "Removed the saved login because ...", or null when the saved login may stay:
     /// the file asks for the password every time, or names another user than the saved one
-    /// (the same rule as the details pane: the same name, or it after a domain or computer prefix).
+    /// (the same rule as the details pane, <see cref="SameUser"/>).
     /// </summary>
     public static string? ReasonToForget(RdpFile file, string? savedUser)
     {
         if (savedUser is null) return null;
         if (file.AlwaysAskPassword) return "this connection asks for the password every time";
-        return file.UserName is { } user && !savedUser.Equals(user, StringComparison.OrdinalIgnoreCase)
-               && !savedUser.EndsWith("\\" + user, StringComparison.OrdinalIgnoreCase)
+        return file.UserName is { } user && !SameUser(savedUser, user)
             ? $"it was for '{savedUser}', not '{user}'"
             : null;
     }
+
+    /// <summary>
+    /// A saved login with a domain or computer prefix still counts as the same user, e.g. a saved
+    /// "PC\shop1" matches "shop1", but "PC\xshop1" does not.
+    /// </summary>
+    public static bool SameUser(string savedUser, string user) =>
+        savedUser.Equals(user, StringComparison.OrdinalIgnoreCase)
+        || savedUser.EndsWith("\\" + user, StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>The logins mstsc saves, read and deleted with Windows' own cmdkey.exe (targets TERMSRV/&lt;host&gt;).</summary>

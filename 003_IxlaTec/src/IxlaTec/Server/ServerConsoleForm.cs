@@ -767,6 +767,7 @@ internal sealed class ServerConsoleForm : Form
         if (save.ShowDialog(this) != DialogResult.OK)
             return;
         // Export bypasses Act, so it is audited here, a failed save as well.
+        var description = $"Export RemoteApp connection file for {app.Alias} ({host})";
         try
         {
             // An unknown edition is treated as a client edition.
@@ -774,11 +775,11 @@ internal sealed class ServerConsoleForm : Form
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            _audit.Write($"Export RemoteApp connection file for {app.Alias} ({host})", "FAILED: " + ex.Message);
+            _audit.Write(description, "FAILED: " + ex.Message);
             MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        _audit.Write($"Export RemoteApp connection file for {app.Alias} ({host})", "OK");
+        _audit.Write(description, "OK");
         _status.Text = "Saved " + save.FileName;
     }
 
