@@ -11,7 +11,7 @@ namespace IxlaTec.Tests.Server;
 [Collection(StandInsCollection.Name)]
 public class AppMenuTests
 {
-    private static readonly string Launcher = Path.Combine(Machine.Repo, "003_IxlaTec", "bin", "Debug", "net48", "TorraRel.exe");
+    private static readonly string Launcher = Path.Combine(Machine.Repo, "TorraRel", "bin", "Debug", "net48", "TorraRel.exe");
 
     public AppMenuTests()
     {
