@@ -76,16 +76,16 @@ internal sealed class ConnectionDialog : Form
         // with the box checked.
         _shareDrive.SelectedItem = current is not null ? $"{current}:" : _shareDrive.Items.Contains("C:")
             ? "C:" : _shareDrive.Items.Cast<object>().FirstOrDefault();
-        // Set before the first Refresh_ so that, with sharing on but no drive selected, Refresh_
-        // keeps this warning instead of clearing it.
+        // Set before the first RefreshShareInfo so that, with sharing on but no drive selected,
+        // RefreshShareInfo keeps this warning instead of clearing it.
         if (existing is not null && SharedFolder.SharesMoreThanOneDrive(existing))
         {
             _shareInfo.Text = "This connection currently shares several (or all) drives. " +
                               "Saving with this option shares only the drive chosen here.";
         }
-        _shareFolder.CheckedChanged += (_, _) => Refresh_();
-        _shareDrive.SelectedIndexChanged += (_, _) => Refresh_();
-        Refresh_();
+        _shareFolder.CheckedChanged += (_, _) => RefreshShareInfo();
+        _shareDrive.SelectedIndexChanged += (_, _) => RefreshShareInfo();
+        RefreshShareInfo();
 
         // Save keeps DialogResult.None so the form stays open; only Accept sets OK after every
         // check passes, and each failed check returns with a message in _error instead.
@@ -227,7 +227,7 @@ internal sealed class ConnectionDialog : Form
         else file.Remove("prompt for credentials");
     }
 
-    private void Refresh_()
+    private void RefreshShareInfo()
     {
         // The drive list can only be changed while sharing is switched on.
         _shareDrive.Enabled = _shareFolder.Checked;

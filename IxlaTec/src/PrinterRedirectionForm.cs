@@ -92,10 +92,10 @@ internal sealed class PrinterRedirectionForm : Form
         _enable = new Button { Text = "Enable printer redirection", AutoSize = true };
         _disable = new Button { Text = "Disable printer redirection", AutoSize = true };
         _openRdp = new Button { Text = "Open connection file", AutoSize = true };
-        var reprint = Btn("Refresh printers", (_, _) => RefreshLocal());
+        var refreshPrinters = Btn("Refresh printers", (_, _) => RefreshLocal());
         var settings = Btn("Open Windows printer settings", (_, _) => OpenPrinterSettings());
         var actions = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
-        actions.Controls.AddRange([_enable, _disable, _openRdp, reprint, settings]);
+        actions.Controls.AddRange([_enable, _disable, _openRdp, refreshPrinters, settings]);
 
         var diag = Btn("Run diagnostics", async (_, _) => await RunDiagnosticsAsync());
         var importRemote = Btn("Import remote check...", (_, _) => ImportRemote());
@@ -233,12 +233,11 @@ internal sealed class PrinterRedirectionForm : Form
         }
         else
         {
-            string ready = $"{physical} detected";
             // The default printer is searched across all printers, not just physical ones, so a
             // virtual default is still named.
             var defaultPrinter = _snapshot.Printers.FirstOrDefault(p => p.IsDefault);
             AddRow(localPrintersLabel,
-                (ready + (defaultPrinter is null ? "" : " (default: " + defaultPrinter.Name + ")"), UiStyle.Ok),
+                ($"{physical} detected" + (defaultPrinter is null ? "" : " (default: " + defaultPrinter.Name + ")"), UiStyle.Ok),
                 SourceLocal);
         }
         AddRow("Print Spooler",

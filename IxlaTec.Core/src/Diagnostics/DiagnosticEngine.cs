@@ -733,7 +733,7 @@ public static class DiagnosticEngine
             .ToList();
         // With zero redirected printers, HOST_NO_REDIRECTED already covers the situation. Adding a
         // finding for every printer here would only repeat it.
-        if (redirected_none(redirectedNames))
+        if (redirectedNames.Count == 0)
         {
             return;
         }
@@ -779,7 +779,5 @@ public static class DiagnosticEngine
                     ],
             });
         }
-
-        static bool redirected_none(List<string> names) => names.Count == 0;
     }
 }

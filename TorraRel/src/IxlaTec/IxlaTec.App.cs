@@ -265,7 +265,7 @@ sealed class HostCheckForm : Form
                    "Printer & Device Redirection and choose 'Import remote check' > Paste.",
         };
 
-        TextBox report_box = new()
+        TextBox reportBox = new()
         {
             Dock = DockStyle.Fill,
             Multiline = true,
@@ -296,14 +296,14 @@ sealed class HostCheckForm : Form
                                   "with 'Import remote check' > Paste.", Text);
         };
 
-        Button open_folder = new() { Text = "Open folder", AutoSize = true };
-        open_folder.Click += (_, _) =>
+        Button openFolder = new() { Text = "Open folder", AutoSize = true };
+        openFolder.Click += (_, _) =>
             Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{jsonPath}\"") { UseShellExecute = true });
 
-        buttons.Controls.AddRange(new Control[] { close, copy, open_folder });
+        buttons.Controls.AddRange(new Control[] { close, copy, openFolder });
         // Fill is added before the docked bars so that the later Top and Bottom controls take
         // their edges first and the text box fills what remains.
-        Controls.Add(report_box);
+        Controls.Add(reportBox);
         Controls.Add(buttons);
         Controls.Add(saved);
     }

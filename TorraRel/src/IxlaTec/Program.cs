@@ -199,11 +199,11 @@ static class Program
         MapClientFolder(log);
         new LauncherLog().Write(Environment.UserName, log);
 
-        int? program_id = StartProgram(target);
+        int? programId = StartProgram(target);
         // With the report-pid switch the exit code is the process id or -1; otherwise 0 for
         // started and 3 for failed.
         return Environment.GetCommandLineArgs().Any(a => a.Equals(ReportPidSwitch, StringComparison.OrdinalIgnoreCase))
-            ? program_id ?? -1 : program_id != null ? 0 : 3;
+            ? programId ?? -1 : programId != null ? 0 : 3;
     }
 
     static int RunAppMenu()
@@ -225,12 +225,12 @@ static class Program
         log.Add("  programs offered: " + (apps.Count == 0 ? "none" : string.Join(", ", apps.Select(a => a.Name))));
         new LauncherLog().Write(Environment.UserName, log);
 
-        string folder_status = mapping is { } m
+        string folderStatus = mapping is { } m
             ? $"Your files: drive {m.Letter}: in these programs = 'NortaLor Remote Files' on your PC."
             : "No shared folder: exports and PDFs stay on the remote computer. " +
               "(On your PC: Edit the connection and tick 'Share a folder...'.)";
 
-        Application.Run(new AppMenuForm(apps, folder_status));
+        Application.Run(new AppMenuForm(apps, folderStatus));
         return 0;
     }
 
@@ -334,7 +334,7 @@ static class Program
     /// <summary>Collects the machine facts, writes them out and shows them.</summary>
     static int RunHostCheck(string[] args)
     {
-        string out_dir = Option(args, "--out") ?? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+        string outDir = Option(args, "--out") ?? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         bool quiet = args.Any(a => a.Equals("--quiet", StringComparison.OrdinalIgnoreCase));
 
         HostSnapshot host = HostCollector.Collect(new WindowsPrinterSource(), new WindowsServiceProbe(),
@@ -345,11 +345,11 @@ static class Program
 
         // Creates the output folder if needed; the txt and json files are overwritten on every
         // run.
-        Directory.CreateDirectory(out_dir);
-        string txt_path = Path.Combine(out_dir, "IxlaTec_HostCheck.txt");
-        string json_path = Path.Combine(out_dir, "IxlaTec_HostCheck.json");
-        File.WriteAllText(txt_path, report);
-        File.WriteAllText(json_path, json);
+        Directory.CreateDirectory(outDir);
+        string txtPath = Path.Combine(outDir, "IxlaTec_HostCheck.txt");
+        string jsonPath = Path.Combine(outDir, "IxlaTec_HostCheck.json");
+        File.WriteAllText(txtPath, report);
+        File.WriteAllText(jsonPath, json);
 
         // --quiet only writes the files and exits without a window.
         if (quiet)
@@ -358,7 +358,7 @@ static class Program
         }
 
         ApplicationConfiguration.Initialize();
-        Application.Run(new HostCheckForm(report, json, txt_path, json_path));
+        Application.Run(new HostCheckForm(report, json, txtPath, jsonPath));
         return 0;
     }
 }
