@@ -530,7 +530,7 @@ internal sealed class PrinterRedirectionForm : Form
         }
         using var dialog = new SaveFileDialog
         {
-            FileName = "IxlaTec_Printer_Diagnostic.txt",
+            FileName = ReportWriter.FileName,
             Filter = "Text files (*.txt)|*.txt",
             InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
         };

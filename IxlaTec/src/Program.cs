@@ -55,7 +55,7 @@ static class Program
         Directory.CreateDirectory(outDir);
         var text = ReportWriter.Build(snapshot, DiagnosticEngine.Evaluate(snapshot));
         // A fixed file name, so each run overwrites the previous report.
-        File.WriteAllText(Path.Combine(outDir, "IxlaTec_Printer_Diagnostic.txt"), text);
+        File.WriteAllText(Path.Combine(outDir, ReportWriter.FileName), text);
         return 0;
     }
 }

@@ -1,3 +1,4 @@
+using IxlaTec.Core.Policy;
 using Microsoft.Win32;
 
 namespace IxlaTec.Core.Server;
@@ -33,7 +34,7 @@ public sealed class HostConfigurator
         // Group Policy takes precedence over the listener value. Check the policy
         // key and say so plainly when it is in force, rather than reporting a
         // success that changed nothing.
-        if (_registry.GetValue(@"SOFTWARE\Policies\Microsoft\Windows NT\Terminal Services", "fDisableCpm") is int denied && denied == 1)
+        if (_registry.GetValue(PrinterRedirectionPolicy.PolicyKey, "fDisableCpm") is int denied && denied == 1)
         {
             throw new System.InvalidOperationException(
                 "Group Policy 'Do not allow client printer redirection' is Enabled, and " +
@@ -44,7 +45,7 @@ public sealed class HostConfigurator
         }
         // Writes the listener value in HKLM; open sessions keep their old setting until they
         // reconnect.
-        _registry.SetValue(@"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp", "fDisableCpm", 0, RegistryValueKind.DWord);
+        _registry.SetValue(PrinterRedirectionPolicy.ListenerKey, "fDisableCpm", 0, RegistryValueKind.DWord);
         return "Client printer redirection is allowed on the RDP-Tcp listener. Users must reconnect for it to take effect.";
     }
 

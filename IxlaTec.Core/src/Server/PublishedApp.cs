@@ -21,5 +21,5 @@ public sealed record PublishedApp
     public bool StartInProgramFolder { get; init; }
 
     /// <summary>True for the menu launcher itself.</summary>
-    public bool IsMenu => RequiredCommandLine.Trim().Equals("--menu", StringComparison.OrdinalIgnoreCase);
+    public bool IsMenu => RequiredCommandLine.Trim().Equals(RemoteAppPublisher.MenuSwitch, StringComparison.OrdinalIgnoreCase);
 }

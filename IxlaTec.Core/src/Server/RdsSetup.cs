@@ -1,4 +1,5 @@
 using System.Text.Json;
+using IxlaTec.Core.Policy;
 using IxlaTec.Core.SystemInfo;
 using Microsoft.Win32;
 
@@ -53,10 +54,10 @@ public sealed partial class RdsSetup
 
         // Group Policy wins over the local settings, so a domain admin must be told that changing it here
         // will not stick.
-        object? groupPolicyMode = registry.GetValue(RegistryHive.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows NT\Terminal Services", "LicensingMode");
+        object? groupPolicyMode = registry.GetValue(RegistryHive.LocalMachine, PrinterRedirectionPolicy.PolicyKey, "LicensingMode");
         // Only the presence of each value is used: any value, whatever its content, counts as set
         // by Group Policy.
-        object? groupPolicyServers = registry.GetValue(RegistryHive.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows NT\Terminal Services", "LicenseServers");
+        object? groupPolicyServers = registry.GetValue(RegistryHive.LocalMachine, PrinterRedirectionPolicy.PolicyKey, "LicenseServers");
 
         var (exit, json, stderr) = PowerShell.Run(StatusScript, TimeSpan.FromSeconds(60));
         // The status script runs with errors silenced, so a non-zero exit or empty output means

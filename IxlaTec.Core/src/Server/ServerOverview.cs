@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.ServiceProcess;
 using IxlaTec.Core.Diagnostics;
+using IxlaTec.Core.Policy;
 using IxlaTec.Core.Printing;
 using IxlaTec.Core.SystemInfo;
 
@@ -87,12 +88,12 @@ public sealed record ServerOverview
             Host = host,
             RemoteDesktopEnabled = host.Policy?.RemoteDesktopDisabled == false,
             NetworkLevelAuthentication =
-                Int(@"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp",
+                Int(PrinterRedirectionPolicy.ListenerKey,
                     "UserAuthentication") == 1,
-            RdpPort = Int(@"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp",
+            RdpPort = Int(PrinterRedirectionPolicy.ListenerKey,
                           "PortNumber") ?? 3389,
             SingleSessionPerUser =
-                Int(@"SYSTEM\CurrentControlSet\Control\Terminal Server",
+                Int(PrinterRedirectionPolicy.TerminalServerKey,
                     "fSingleSessionPerUser") != 0,
             SessionHostRoleInstalled = windows.IsServer ? QuerySessionHostRole() : null,
             ConnectionBrokerPresent = ServiceExists("Tssdis"),

@@ -19,12 +19,12 @@ static class Program
     {
         // --launch and --menu are honoured only as the first argument, while --host-check and
         // --migrate are found anywhere in the list.
-        if (args.Length >= 1 && args[0].Equals("--launch", StringComparison.OrdinalIgnoreCase))
+        if (args.Length >= 1 && args[0].Equals(RemoteAppPublisher.LaunchSwitch, StringComparison.OrdinalIgnoreCase))
         {
             return Launch(args.Length >= 2 ? args[1] : string.Empty);
         }
 
-        if (args.Length >= 1 && args[0].Equals("--menu", StringComparison.OrdinalIgnoreCase))
+        if (args.Length >= 1 && args[0].Equals(RemoteAppPublisher.MenuSwitch, StringComparison.OrdinalIgnoreCase))
         {
             return RunAppMenu();
         }
@@ -346,8 +346,8 @@ static class Program
         // Creates the output folder if needed; the txt and json files are overwritten on every
         // run.
         Directory.CreateDirectory(outDir);
-        string txtPath = Path.Combine(outDir, "IxlaTec_HostCheck.txt");
-        string jsonPath = Path.Combine(outDir, "IxlaTec_HostCheck.json");
+        string txtPath = Path.Combine(outDir, ReportWriter.HostFileName);
+        string jsonPath = Path.Combine(outDir, ReportWriter.HostJsonFileName);
         File.WriteAllText(txtPath, report);
         File.WriteAllText(jsonPath, json);
 

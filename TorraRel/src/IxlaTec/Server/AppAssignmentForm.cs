@@ -82,7 +82,7 @@ internal sealed class AppAssignmentForm : Form
     /// Index 0 is the "Everyone else" entry, and no selection (-1) is treated the same way; both
     /// map to the "*" key.
     /// </summary>
-    private string SelectedKey => _users.SelectedIndex <= 0 ? "*" : (string)_users.SelectedItem!;
+    private string SelectedKey => _users.SelectedIndex <= 0 ? AppMenuConfig.EveryoneElse : (string)_users.SelectedItem!;
 
     private void LoadSelection()
     {
@@ -92,7 +92,7 @@ internal sealed class AppAssignmentForm : Form
         string key = SelectedKey;
         IReadOnlyDictionary<string, IReadOnlyList<string>> map = _config.Assignments;
 
-        bool isDefault = key == "*";
+        bool isDefault = key == AppMenuConfig.EveryoneElse;
         _inherit.Text = isDefault ? "Show ALL published programs" : "Same as 'Everyone else'";
 
         bool hasOwn = map.TryGetValue(key, out IReadOnlyList<string>? own);
