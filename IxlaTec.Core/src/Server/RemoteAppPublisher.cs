@@ -286,16 +286,14 @@ public sealed partial class RemoteAppPublisher
         var requiredCommandLine = app.RequiredCommandLine;
         if (app.StartInProgramFolder)
         {
-            // Non-null here because LauncherProblem rejects a null or empty path.
-            var launcher = launcherPath!;
-
             // The entry runs NortaLor Remote Server.exe rather than the program:
             //  - the cmdline MUST be CommandLineSetting=Required with that switch
             //    in RequiredCommandLine;
             //  - the switch is "--launch", not "/launch": the web server rejects
             //    any request whose URL path contains "/launch" as a malware
             //    signature (HTTP 404.0, Event ID 1310).
-            path = launcher;
+            // launcherPath is non-null here because LauncherProblem rejects a null or empty path.
+            path = launcherPath!;
             commandLine = CommandLineSetting.Required;
             // The program's own path is carried in the command line, while Path names the
             // launcher.

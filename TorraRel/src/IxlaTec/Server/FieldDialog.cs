@@ -59,7 +59,7 @@ internal sealed class FieldDialog : Form
             // Check takes priority over Choices, and an empty Choices list falls back to a text
             // box.
             Control input = f.Check
-                ? (Control)new CheckBox { Text = f.Label, Checked = f.Initial == "1", AutoSize = true }
+                ? new CheckBox { Text = f.Label, Checked = f.Initial == "1", AutoSize = true }
                 : f.Choices is { Count: > 0 }
                     ? MakeCombo(f)
                     : new TextBox { Width = 380, Text = f.Initial, UseSystemPasswordChar = f.Password };

@@ -1215,9 +1215,7 @@ internal sealed class ServerConsoleForm : Form
         // Each button is enabled only if its action still has work for it to do; a blocked step
         // offers no action, and the steps that wait for the roles do not hold back installing them.
         foreach (var (action, button) in _rdsButtons)
-            button.Enabled = (action == StepAction.OpenLicensingManager
-                ? steps.Any(s => s.Action == StepAction.OpenLicensingManager)
-                : steps.Any(s => s.Action == action));
+            button.Enabled = steps.Any(s => s.Action == action);
     }
 
     private async Task RdsActAsync(string description, Func<string> action)
