@@ -98,11 +98,11 @@ public sealed record RdsStatus
             GraceDaysLeft = Int(r, "GraceDays"),
             CalPacks = Arr(r, "KeyPacks").Where(p => p.ValueKind == System.Text.Json.JsonValueKind.Object)
                 .Select(p => new CalPack(
-                    p.TryGetProperty("Product", out var pk) ? pk.GetString() ?? "" : "",
-                    p.TryGetProperty("Model", out var mo) ? mo.GetString() ?? "" : "",
-                    p.TryGetProperty("Total", out var tot) && tot.ValueKind == System.Text.Json.JsonValueKind.Number ? tot.GetInt32() : 0,
-                    p.TryGetProperty("Available", out var av) && av.ValueKind == System.Text.Json.JsonValueKind.Number ? av.GetInt32() : 0,
-                    p.TryGetProperty("Issued", out var isd) && isd.ValueKind == System.Text.Json.JsonValueKind.Number ? isd.GetInt32() : 0))
+                    p.TryGetProperty("Product", out var product) ? product.GetString() ?? "" : "",
+                    p.TryGetProperty("Model", out var model) ? model.GetString() ?? "" : "",
+                    p.TryGetProperty("Total", out var total) && total.ValueKind == System.Text.Json.JsonValueKind.Number ? total.GetInt32() : 0,
+                    p.TryGetProperty("Available", out var available) && available.ValueKind == System.Text.Json.JsonValueKind.Number ? available.GetInt32() : 0,
+                    p.TryGetProperty("Issued", out var issued) && issued.ValueKind == System.Text.Json.JsonValueKind.Number ? issued.GetInt32() : 0))
                 .ToList(),
         };
     }

@@ -104,7 +104,7 @@ internal sealed class AppAssignmentForm : Form
         // inheriting; only the default entry falls back to every program when it has no list.
         IReadOnlyList<string> shown = !isDefault
             ? _config.AppsFor(key, _programs).Select(p => p.Alias).ToList()
-            : hasOwn ? own!                        : _programs.Select(p => p.Alias).ToList();
+            : hasOwn ? own! : _programs.Select(p => p.Alias).ToList();
 
         // Item i of the checklist is _programs[i], because both were filled in the same order from
         // the filtered list; Save relies on the same pairing.
