@@ -55,8 +55,10 @@ public class AppMenuTests
     {
         var busy = Machine.Program("busy.exe");
         var quick = Machine.Program("quick.exe", "exit 3");
+        var slow = Machine.Program("slow.exe", "sleep 2\nexit 5");
         Publish("BUSY", busy);
         Publish("Quick", quick);
+        Publish("Slow", slow);
         var menus = Machine.Windows("NortaLor Apps");
         var checks = Machine.Windows("Remote Computer Check");
         using var menu = Process.Start(new ProcessStartInfo(Path.Combine(Machine.Repo, "stubs", "run"), "server --menu") { UseShellExecute = false })!;
@@ -70,11 +72,13 @@ public class AppMenuTests
             Assert.True(SpinWait.SpinUntil(() => Log.Contains("started " + busy), 15000), Log);
             Machine.Run("xdotool", "key", "Tab", "key", "space");
             Assert.True(SpinWait.SpinUntil(() => Log.Contains($"WARNING {quick} closed"), 15000), Log);
+            Machine.Run("xdotool", "key", "Tab", "key", "space");
+            Assert.True(SpinWait.SpinUntil(() => Log.Contains($"WARNING {slow} closed by itself"), 15000), Log);
             Machine.Run("xdotool", "key", "Tab", "key", "Return");
             Machine.NewWindow("Remote Computer Check", checks);
             Thread.Sleep(21000);
             Assert.DoesNotContain($"WARNING {busy}", Log);
-            Assert.Contains("programs offered: BUSY, Quick", Log);
+            Assert.Contains("programs offered: BUSY, Quick, Slow", Log);
         }
         finally
         {
